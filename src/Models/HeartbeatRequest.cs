@@ -1,0 +1,3 @@
+namespace Vellaza.PDVServer.Models;
+
+public record HeartbeatRequest(bool Online);
