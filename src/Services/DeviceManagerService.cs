@@ -96,10 +96,10 @@ namespace Vellaza.PDVServer.Services
                     // Estabilização de Registo para simulação comercial em tablet sem balança (450g líquido estável)
                     return new LeituraBalancaResultadoDto(
                         Sucesso: true,
-                        Peso: 0.450m,
-                        PesoBruto: 0.570m,
-                        Tara: 0.120m,
-                        Estabilizado: true,
+                        PesoLiquidoKg: 0.450m,
+                        PesoBrutoKg: 0.570m,
+                        TaraKg: 0.120m,
+                        Estavel: true,
                         MensagemErro: null
                     );
                 });

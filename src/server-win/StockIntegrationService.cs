@@ -39,7 +39,7 @@ public class StockIntegrationService
             VendaId: venda.Id,
             CodigoVenda: venda.CodigoVenda,
             DataHora: venda.DataHora,
-            TipoVenda: venda.Tipo,
+            Tipo: venda.Tipo,
             TotalItens: itensFeed.Count,
             Itens: itensFeed,
             StatusBaixa: "PENDENTE"
@@ -88,7 +88,7 @@ public class StockIntegrationService
             if (evt == null)
             {
                 return new StockAckResponse(
-                    Success: false,
+                    Sucesso: false,
                     VendaId: ack.VendaId,
                     Mensagem: "Venda não localizada no feed de estoque."
                 );
@@ -106,7 +106,7 @@ public class StockIntegrationService
             PersistirEventos();
 
             return new StockAckResponse(
-                Success: true,
+                Sucesso: true,
                 VendaId: ack.VendaId,
                 Mensagem: $"Baixa de estoque confirmada pelo sistema '{ack.SistemaExternoNome}' com sucesso."
             );

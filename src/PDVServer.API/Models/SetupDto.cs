@@ -26,3 +26,9 @@ public record SetupModulosDto(
     [property: JsonPropertyName("qtd_mesas")] int QtdMesas,
     [property: JsonPropertyName("usa_delivery")] bool UsaDelivery,
     [property: JsonPropertyName("usa_balcao")] bool UsaBalcao);
+
+public record SetupProdutoDto(
+    [property: JsonPropertyName("nome")] string Nome,
+    [property: JsonPropertyName("categoria")] string Categoria = "geral",
+    [property: JsonPropertyName("preco")] decimal Preco = 0,
+    [property: JsonPropertyName("unidade")] string Unidade = "UN");

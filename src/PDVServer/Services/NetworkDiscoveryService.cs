@@ -133,14 +133,14 @@ public class NetworkDiscoveryService : IDisposable
         string pairingUri = $"vellaza://pair?name={Uri.EscapeDataString(nomeLoja)}&server={Uri.EscapeDataString(hostname)}&ips={ipsStr}&port={_httpPort}&token={_pairingSecret}";
 
         return new ServerBeaconDto(
-            ServiceName: "VellazaPDV",
-            VersaoServidor: "2.5.0",
-            HostnameServidor: hostname,
+            App: "VellazaPDV",
+            Versao: "2.5.0",
+            NomeServidor: hostname,
             NomeLoja: nomeLoja,
             PortaHttp: _httpPort,
             EnderecosIpv4: ips,
             HardwareId: HardwareFingerprint.ObterHardwareId(),
-            PairingSecret: _pairingSecret,
+            PairingToken: _pairingSecret,
             PairingUri: pairingUri,
             Timestamp: DateTime.UtcNow.ToString("o")
         );

@@ -75,15 +75,15 @@ namespace Vellaza.PDVServer.Services
                 RazaoSocial: config.RazaoSocial,
                 Telefone: config.Telefone,
                 LojaSlug: config.LojaSlug,
-                LinkLojaOnline: config.LinkLojaOnline,
+                LinkCompartilhavel: config.LinkLojaOnline,
                 HorarioFuncionamento: config.HorarioFuncionamento,
                 RegrasEntregaTexto: config.RegrasEntregaTexto,
                 PedidoMinimo: config.PedidoMinimo,
                 TaxaEntregaPadrao: config.TaxaEntregaPadrao,
                 TaxasPorBairro: taxas,
-                LojaOnlineAberta: pdvOnline,
-                MotivoFechamento: motivo,
-                AsaasDisponivel: pdvOnline && config.AsaasAtivo
+                PdvOnline: pdvOnline,
+                AvisoIndisponivel: motivo,
+                PermitirPagamentoOnline: pdvOnline && config.AsaasAtivo
             );
         }
 

@@ -359,7 +359,7 @@ public class UserService
                     Mensagem: $"Terminal bloqueado por excesso de tentativas. Aguarde {totalSegundos}s para tentar novamente.",
                     Token: null,
                     Usuario: null,
-                    PrecisaTrocarSenha: false,
+                    PrecisaMudarSenha: false,
                     Bloqueado: true,
                     SegundosRestantes: totalSegundos,
                     TentativasRestantes: 0
@@ -444,7 +444,7 @@ public class UserService
             Mensagem: $"Bem-vindo, {u.Nome}!",
             Token: token,
             Usuario: updatedUser.ToDto(),
-            PrecisaTrocarSenha: updatedUser.PrecisaMudarSenha,
+            PrecisaMudarSenha: updatedUser.PrecisaMudarSenha,
             Bloqueado: false,
             SegundosRestantes: 0,
             TentativasRestantes: 5
@@ -473,7 +473,7 @@ public class UserService
                 Mensagem: $"Limite de tentativas excedido. Terminal bloqueado por {bloqueioSegundos}s para prevenir acessos indevidos.",
                 Token: null,
                 Usuario: null,
-                PrecisaTrocarSenha: false,
+                PrecisaMudarSenha: false,
                 Bloqueado: true,
                 SegundosRestantes: bloqueioSegundos,
                 TentativasRestantes: 0
@@ -488,7 +488,7 @@ public class UserService
             Mensagem: $"{motivo} ({restantes} tentativa{(restantes > 1 ? "s" : "")} restante{(restantes > 1 ? "s" : "")}).",
             Token: null,
             Usuario: null,
-            PrecisaTrocarSenha: false,
+            PrecisaMudarSenha: false,
             Bloqueado: false,
             SegundosRestantes: 0,
             TentativasRestantes: restantes

@@ -42,4 +42,44 @@ namespace Vellaza.PDVServer.Models
         [property: JsonPropertyName("isenta")] bool Isenta,
         [property: JsonPropertyName("total_final")] decimal TotalFinal
     );
+
+    public record WaiterServiceTaxDto(
+        [property: JsonPropertyName("atendente")] string Atendente,
+        [property: JsonPropertyName("total_atendimentos")] int TotalAtendimentos,
+        [property: JsonPropertyName("valor_servico_gerado")] decimal ValorServicoGerado,
+        [property: JsonPropertyName("participacao_percent")] decimal ParticipacaoPercent
+    );
+
+    public record CourierReportSummaryDto(
+        [property: JsonPropertyName("periodo_inicio")] string PeriodoInicio,
+        [property: JsonPropertyName("periodo_fim")] string PeriodoFim,
+        [property: JsonPropertyName("total_entregas")] int TotalEntregas,
+        [property: JsonPropertyName("total_diarias")] decimal TotalDiarias,
+        [property: JsonPropertyName("total_repasse")] decimal TotalRepasse,
+        [property: JsonPropertyName("entregadores")] List<CourierPerformanceDto> Entregadores
+    );
+
+    public record CourierPerformanceDto(
+        [property: JsonPropertyName("entregador_id")] string EntregadorId,
+        [property: JsonPropertyName("nome")] string Nome,
+        [property: JsonPropertyName("telefone")] string Telefone,
+        [property: JsonPropertyName("veiculo")] string Veiculo,
+        [property: JsonPropertyName("placa")] string? Placa,
+        [property: JsonPropertyName("chave_pix")] string? ChavePix,
+        [property: JsonPropertyName("total_entregas")] int TotalEntregas,
+        [property: JsonPropertyName("total_taxas_entrega")] decimal TotalTaxasEntrega,
+        [property: JsonPropertyName("valor_diaria")] decimal ValorDiaria,
+        [property: JsonPropertyName("total_repassar")] decimal TotalRepassar,
+        [property: JsonPropertyName("entregas")] List<CourierDeliveryItemDto> Entregas
+    );
+
+    public record CourierDeliveryItemDto(
+        [property: JsonPropertyName("pedido_id")] string PedidoId,
+        [property: JsonPropertyName("codigo")] string Codigo,
+        [property: JsonPropertyName("cliente_nome")] string ClienteNome,
+        [property: JsonPropertyName("bairro")] string Bairro,
+        [property: JsonPropertyName("data_hora")] string DataHora,
+        [property: JsonPropertyName("taxa_entrega")] decimal TaxaEntrega,
+        [property: JsonPropertyName("status")] string Status
+    );
 }

@@ -33,7 +33,8 @@ public record LicenseInfo(
     [property: JsonPropertyName("mensagem_bloqueio")] string? MensagemBloqueio = null,
 
     // Tenant ID
-    [property: JsonPropertyName("tenant_id")] string? TenantId = null
+    [property: JsonPropertyName("tenant_id")] string? TenantId = null,
+    [property: JsonPropertyName("emissao_fiscal_permitida_remote")] bool EmissaoFiscalPermitidaRemote = false
 );
 
 

@@ -11,6 +11,14 @@ public record EncryptedEndpointFile(
     string PayloadB64,
     string AtualizadoEm);
 
+public record EncryptedVaultFile(
+    int Versao,
+    string NonceB64,
+    string TagB64,
+    string PayloadB64,
+    string HardwareIdHash,
+    string AtualizadoEm);
+
 public class ServerEndpointVault
 {
     private const int KeySizeBytes = 32;

@@ -121,7 +121,7 @@ public class StoreConfigVault
             Cnpj: "",
             RegimeTributario: "ISENTO",
             CnaePrincipal: 1,
-            CodigoUf: "35", // SP
+            CodigoUfIbge: "35", // SP
             Uf: "SP",
             CodigoMunicipioIbge: "3550308", // SP
             Logradouro: "",
@@ -130,14 +130,14 @@ public class StoreConfigVault
             Cep: "",
             Telefone: "",
             CertificatePath: "",
-            CertificatePassword: "",
+            SenhaCertificado: "",
             EmissaoNfeHabilitada: true,
             NfceHabilitada: true,
             TerminalAutomatico: false,
             TokenExpirySeconds: 1500,
-            CscToken: "CODIGO-CSC-HOMOLOGACAO",
-            CscTokenId: "1",
-            Serie: 1,
+            Csc: "CODIGO-CSC-HOMOLOGACAO",
+            IdCsc: "1",
+            SerieNfce: 1,
             Ambiente: 2, // Default Homologação
             WhatsAppPhone: null,
             WhatsAppUrl: null,
@@ -147,11 +147,11 @@ public class StoreConfigVault
             NotificationEmail: "financeiro@loja.example",
             NomeFantasiaPublico: "VELLAZA BURGER & PIZZA",
             DeliveryHabilitado: true,
-            SlugLojaPublica: "vellaza-burger",
-            UrlLojaPublicaDesktop: "https://pedir.loja.example/loja/vellaza-burger",
+            LojaSlug: "vellaza-burger",
+            LinkLojaOnline: "https://pedir.loja.example/loja/vellaza-burger",
             HorarioFuncionamento: "Terça a Domingo: 18:00 às 23:30",
-            DescricaoCurtaDelivery: "Entregamos em até 50 min. Pedido mínimo R$ 30,00. Taxas calculadas por bairro.",
-            PedidoMinimoDelivery: 30.00M,
+            RegrasEntregaTexto: "Entregamos em até 50 min. Pedido mínimo R$ 30,00. Taxas calculadas por bairro.",
+            PedidoMinimo: 30.00M,
             TaxasPorBairro: new List<TaxaEntregaBairroDto>
             {
                 new("Centro", 6.00M, 30, true),
@@ -162,20 +162,20 @@ public class StoreConfigVault
             },
             CloudSaasAtivo: true,
             GatewayTokenAsaas: "asaas_vault_token_sandbox",
-            TaxaTransacaoPixPercentual: 1.99M,
+            AsaasTaxaPercent: 1.99M,
             AsaasConfigMode: 2,
             LogoUrl: "/api/v1/config/logo",
             LogoLocalPath: null,
             Dispositivos: new DispositivosConfigDto(
-                Habilitado: true,
+                ImpressaoProducaoAutomatica: true,
                 Balanca: new BalancaConfigDto(
                     Id: "balanca_principal",
                     Nome: "Balança Checkout Toledo Prix 3",
-                    Porta: "COM1",
+                    PortaSerial: "COM1",
                     BaudRate: 9600,
                     DataBits: 8,
-                    Paridade: "TOLEDO_PRIX",
-                    Habilitada: true
+                    Protocolo: "TOLEDO_PRIX",
+                    Ativo: true
                 ),
                 Impressoras: new List<ImpressoraConfigDto>
                 {

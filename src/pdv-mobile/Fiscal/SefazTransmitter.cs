@@ -26,6 +26,9 @@ public static class SefazTransmitter
         )
     };
 
+    // Endereço de autorização que substitui os da SVRS quando configurado (setting "SefazUrl")
+    public static string? UrlSefaz { get; set; }
+
     public static async Task<SefazRetornoDto> TransmitirAsync(
         string xmlAssinado,
         X509Certificate2 certA1,
@@ -35,7 +38,7 @@ public static class SefazTransmitter
         bool isHm = (ambiente == 2);
         bool isNfce = (modelo == 65);
         string chaveModelo = isNfce ? "NFCE" : "NFE";
-        var url = isHm ? UrlsSefaz[chaveModelo].Homologacao : UrlsSefaz[chaveModelo].Producao;
+        var url = UrlSefaz ?? (isHm ? UrlsSefaz[chaveModelo].Homologacao : UrlsSefaz[chaveModelo].Producao);
 
         // 1. Limpa o XML assinado removendo cabeçalhos e normalizando espaços/quebras (Obrigatório v4.00)
         var xmlLimpo = Regex.Replace(xmlAssinado, "<\\?xml.*?\\?>", "");

@@ -15,7 +15,7 @@ public class AsaasPaymentService
         _vault = vault;
     }
 
-    public async Task<AsaasCobrancaResponse> CriarCobrancaPixAsync(string vendaId, decimal valor, string nomeCliente, string cpfCnpjCliente)
+    public async Task<AsaasCobrancaResponse> CriarCobrancaPixAsync(string vendaId, decimal valor, string nomeCliente, string? cpfCnpjCliente = null)
     {
         var config = _vault.CarregarConfiguracao();
         

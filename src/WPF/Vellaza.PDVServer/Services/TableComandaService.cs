@@ -81,7 +81,7 @@ namespace Vellaza.PDVServer.Services
                             Status: "LIVRE",
                             PosX: startX + (col * spacingX),
                             PosY: startY + (row * spacingY),
-                            FormaMesa: "quadrada",
+                            Formato: "quadrada",
                             Largura: 80,
                             Altura: 80
                         ));
@@ -772,17 +772,16 @@ namespace Vellaza.PDVServer.Services
                 var descTara = string.IsNullOrWhiteSpace(taraNome) ? "" : $" [Tara: {taraNome}]";
                 var itemQuilo = new ItemPedidoDto(
                     IdItem: "",
-                    TipoItem: "peso",
-                    Codigo: "PROD-QUILO-BUFFET",
-                    Descricao: "Refeição Self-Service (Buffet a Quilo)",
+                    Tipo: "peso",
+                    ProdutoId: "PROD-QUILO-BUFFET",
+                    Nome: "Refeição Self-Service (Buffet a Quilo)",
                     Quantidade: pesoKg,
-                    UnidadeMedida: "KG",
+                    Unidade: "KG",
                     PrecoUnitario: precoQuilo,
                     PrecoTotal: totalQuilo,
-                    Categoria: "Buffet Quilo",
-                    PesoKg: pesoKg,
+                    PesoLiquidoKg: pesoKg,
                     AplicaTaxaServico: true,
-                    ObsCozinha: $"Pesagem: {pesoKg:F3} kg x R$ {precoQuilo:F2}/kg{descTara}"
+                    Observacao: $"Pesagem: {pesoKg:F3} kg x R$ {precoQuilo:F2}/kg{descTara}"
                 );
 
                 // 4. Lançar na rodada do buffet

@@ -41,3 +41,11 @@ public record LoginResponseDto(
     [property: JsonPropertyName("segundos_restantes")] int SegundosRestantes = 0,
     [property: JsonPropertyName("tentativas_restantes")] int TentativasRestantes = 5
 );
+
+public record SupervisorAuthResponseDto(
+    [property: JsonPropertyName("autorizado")] bool Autorizado,
+    [property: JsonPropertyName("mensagem")] string Mensagem,
+    [property: JsonPropertyName("supervisor_nome")] string? SupervisorNome,
+    [property: JsonPropertyName("supervisor_id")] string? SupervisorId,
+    [property: JsonPropertyName("supervisor_perfil")] string? SupervisorPerfil
+);

@@ -3,51 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Vellaza.PDVServer.Models
 {
-    public record RodadaComandaDto(
-        [property: JsonPropertyName("numero")] string? Numero,
-        [property: JsonPropertyName("status")] string Status,
-        [property: JsonPropertyName("data_hora")] string? DataHora
-    );
-
-    public record ItemPedidoDto(
-        [property: JsonPropertyName("id")] string Id,
-        [property: JsonPropertyName("produto")] string Produto,
-        [property: JsonPropertyName("status")] string Status
-    );
-
-    public record ValoresComandaDto(
-        [property: JsonPropertyName("subtotal")] decimal Subtotal,
-        [property: JsonPropertyName("taxa_servico")] decimal TaxaServico,
-        [property: JsonPropertyName("desconto")] decimal Desconto,
-        [property: JsonPropertyName("acrescimo")] decimal Acrescimo,
-        [property: JsonPropertyName("total")] decimal Total,
-        [property: JsonPropertyName("total_contas_liquidadas")] decimal TotalContasLiquidadas,
-        [property: JsonPropertyName("valor_estornado")] decimal ValorEstornado
-    );
-
-    public record PagamentoRegistroDto(
-        [property: JsonPropertyName("id")] string Id,
-        [property: JsonPropertyName("forma_pagamento")] string FormaPagamento,
-        [property: JsonPropertyName("valor_confirmado")] decimal ValorConfirmado,
-        [property: JsonPropertyName("valor_recebido_total")] decimal? ValorRecebidoTotal,
-        [property: JsonPropertyName("troco")] decimal Troco,
-        [property: JsonPropertyName("processado_em")] string ProcessadoEm
-    );
-
-    public record EstornoRegistroDto(
-        [property: JsonPropertyName("data_hora")] string DataHora,
-        [property: JsonPropertyName("valor")] decimal Valor,
-        [property: JsonPropertyName("justificativa")] string Justificativa,
-        [property: JsonPropertyName("operador_id")] string OperadorId
-    );
-
-    public record AuditoriaComandaDto(
-        [property: JsonPropertyName("data_hora")] string DataHora,
-        [property: JsonPropertyName("acao")] string Acao,
-        [property: JsonPropertyName("detalhes")] string Detalhes,
-        [property: JsonPropertyName("usuario")] string? Usuario = null
-    );
-
     public record ComandaDto(
         [property: JsonPropertyName("id")] string Id,
         [property: JsonPropertyName("comanda_id")] string ComandaId,

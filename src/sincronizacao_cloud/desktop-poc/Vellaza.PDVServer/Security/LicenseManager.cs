@@ -41,17 +41,18 @@ namespace Vellaza.PDVServer.Security
                         RazaoSocial: razaoSocial,
                         HardwareId: hardwareId,
                         DataEmissao: DateTime.UtcNow.ToString("yyyy-MM-dd"),
-                        DataValidade: DateTime.UtcNow.AddYears(1).ToString("yyyy-MM-dd"),
+                        DataExpiracao: DateTime.UtcNow.AddYears(1).ToString("yyyy-MM-dd"),
                         Modulos: new List<string> { "PDV_CAIXA", "MESAS_COMANDAS", "QUILO_BALANCA", "NFCE_NATIVA", "ESTOQUE_INTEGRACOES" },
                         AssinaturaRsaB64: "DEV_MODE_ACTIVE",
                         Valida: true,
                         DiasRestantes: 365,
+                        ModoDesenvolvedor: _devMode,
                         EmissaoFiscalPermitida: true,
                         Mensagem: "Modo Desenvolvedor ativo.",
                         TipoPlano: "DEV",
                         Status: "ATIVA",
                         EmissaoFiscalPermitidaRemote: true,
-                        RequerAtivacaoConta: false,
+                        RequerAtivacaoPrimeiroAcesso: false,
                         LeaseExpiraEm: DateTime.UtcNow.AddDays(30).ToString("o"),
                         UltimoHeartbeat: DateTime.UtcNow.ToString("o")
                     );
@@ -62,16 +63,17 @@ namespace Vellaza.PDVServer.Security
                     RazaoSocial: razaoSocial,
                     HardwareId: hardwareId,
                     DataEmissao: "",
-                    DataValidade: "",
+                    DataExpiracao: "",
                     Modulos: new List<string>(),
                     AssinaturaRsaB64: "",
                     Valida: false,
                     DiasRestantes: 0,
+                    ModoDesenvolvedor: _devMode,
                     EmissaoFiscalPermitida: false,
                     Mensagem: "Terminal não ativado. Informe seu e-mail e senha da Conta Vellaza para ativar este computador.",
                     TipoPlano: "NENHUM",
                     Status: "PENDENTE_ATIVACAO",
-                    RequerAtivacaoConta: true
+                    RequerAtivacaoPrimeiroAcesso: true
                 );
             }
 
@@ -219,11 +221,12 @@ namespace Vellaza.PDVServer.Security
                     RazaoSocial: razaoSocial,
                     HardwareId: hardwareId,
                     DataEmissao: DateTime.UtcNow.ToString("yyyy-MM-dd"),
-                    DataValidade: dataTrialStr ?? DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"),
+                    DataExpiracao: dataTrialStr ?? DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"),
                     Modulos: new List<string> { "PDV_CAIXA", "MESAS_COMANDAS", "QUILO_BALANCA", "DELIVERY", "RELATORIOS_GERENCIAIS" },
                     AssinaturaRsaB64: tokenAssinado,
                     Valida: valida,
                     DiasRestantes: diasTrial,
+                    ModoDesenvolvedor: _devMode,
                     EmissaoFiscalPermitida: false,
                     Mensagem: tipoPlano == "TRIAL_7_DIAS" ? "Período de Teste Gratuito de 7 Dias ativado com sucesso!" : "Terminal ativado e licenciado com sucesso!",
                     TipoPlano: tipoPlano,
@@ -231,7 +234,7 @@ namespace Vellaza.PDVServer.Security
                     EmissaoFiscalPermitidaRemote: emissaoPermitida,
                     LeaseExpiraEm: leaseExpira,
                     UltimoHeartbeat: DateTime.UtcNow.ToString("o"),
-                    RequerAtivacaoConta: false,
+                    RequerAtivacaoPrimeiroAcesso: false,
                     MensagemBloqueio: null,
                     TenantId: tenantId
                 );
@@ -338,16 +341,17 @@ namespace Vellaza.PDVServer.Security
                 RazaoSocial: infoOrigem?.RazaoSocial ?? "Não Ativado",
                 HardwareId: HardwareFingerprint.ObterHardwareId(),
                 DataEmissao: "",
-                DataValidade: "",
+                DataExpiracao: "",
                 Modulos: new List<string>(),
                 AssinaturaRsaB64: "",
                 Valida: false,
                 DiasRestantes: 0,
+                ModoDesenvolvedor: _devMode,
                 EmissaoFiscalPermitida: false,
                 Mensagem: motivo,
                 TipoPlano: "NENHUM",
                 Status: "INVALIDA",
-                RequerAtivacaoConta: requerAtivacao,
+                RequerAtivacaoPrimeiroAcesso: requerAtivacao,
                 MensagemBloqueio: motivo
             );
         }

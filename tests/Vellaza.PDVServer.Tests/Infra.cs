@@ -1,0 +1,97 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+// SefazTransmitter.UrlSefaz é estático: as classes de teste rodam uma de cada vez.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Vellaza.PDVServer.Tests;
+
+/// <summary>
+/// O servidor como o Program.cs o monta, com diretório de dados próprio e as impressoras apontadas para 127.0.0.1
+/// antes de qualquer impressão.
+/// </summary>
+public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
+{
+    public string DataDir { get; init; } = Directory.CreateTempSubdirectory("vellaza_teste_").FullName;
+    public string CloudUrl { get; init; } = $"http://127.0.0.1:{PortaFechada()}";
+    public string SefazUrl { get; init; } = $"http://127.0.0.1:{PortaFechada()}/ws/NFeAutorizacao4.asmx";
+    public int PortaImpressora { get; init; } = PortaFechada();
+    public HttpClient Api { get; private set; } = null!;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("DataDirectory", DataDir);
+        builder.UseSetting("CloudUrl", CloudUrl);
+        builder.UseSetting("SefazUrl", SefazUrl);
+        builder.UseSetting("Logging:LogLevel:Default", "Warning");
+    }
+
+    public async Task InitializeAsync()
+    {
+        Api = CreateClient();
+        var config = await Api.Ok(HttpMethod.Get, "/api/v1/config");
+        foreach (var imp in config["dispositivos"]!["impressoras"]!.AsArray())
+        {
+            imp!["endereco_ip"] = "127.0.0.1";
+            imp["porta_tcp"] = PortaImpressora;
+        }
+        config["inscricao_estadual"] = "123456789";
+        await Api.Ok(HttpMethod.Put, "/api/v1/config", config);
+    }
+
+    /// <summary>Primeiro acesso com 12 mesas e o cardápio de exemplo.</summary>
+    public Task<JsonNode> ConcluirSetup() => Api.Ok(HttpMethod.Post, "/api/v1/setup", new
+    {
+        empresa = new { nome_fantasia = "Vellaza Teste", razao_social = "Vellaza Teste LTDA", cnpj_cpf = "11222333000181", telefone = "(24) 3371-0000", cidade = "Paraty", uf = "RJ" },
+        modulos = new { usa_mesas = true, qtd_mesas = 12, usa_delivery = true, usa_balcao = true },
+        carregar_dados_exemplo = true
+    });
+
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    public static int PortaFechada()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return porta;
+    }
+}
+
+public static class Http
+{
+    public static async Task<(HttpStatusCode Status, JsonNode? Corpo)> Pedir(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, string? token = null)
+    {
+        using var req = new HttpRequestMessage(metodo, url);
+        if (corpo != null) req.Content = corpo as HttpContent ?? JsonContent.Create(corpo, corpo.GetType());
+        if (token != null) req.Headers.Authorization = new("Bearer", token);
+        using var resp = await api.SendAsync(req);
+        var texto = await resp.Content.ReadAsStringAsync();
+        var json = resp.Content.Headers.ContentType?.MediaType?.Contains("json") == true && texto.Length > 0 ? JsonNode.Parse(texto) : JsonValue.Create(texto);
+        return (resp.StatusCode, json);
+    }
+
+    public static async Task<JsonNode> Ok(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, string? token = null)
+    {
+        var (status, json) = await api.Pedir(metodo, url, corpo, token);
+        Assert.True(status == HttpStatusCode.OK, $"{metodo} {url} → {(int)status}: {json?.ToJsonString()}");
+        return json!;
+    }
+
+    public static async Task<string> Falha(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, HttpStatusCode esperado = HttpStatusCode.BadRequest)
+    {
+        var (status, json) = await api.Pedir(metodo, url, corpo);
+        Assert.Equal(esperado, status);
+        return json!["mensagem"]!.GetValue<string>();
+    }
+
+    public static object Item(string produtoId, string nome, decimal quantidade, decimal preco, bool taxaServico = true) => new
+    {
+        id_item = "", tipo = "normal", produto_id = produtoId, nome, quantidade, preco_unitario = preco, preco_total = quantidade * preco, aplica_taxa_servico = taxaServico
+    };
+}
