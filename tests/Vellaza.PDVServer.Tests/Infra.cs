@@ -10,6 +10,28 @@ using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Vellaza.PDVServer.Tests;
 
+/// <summary>Os stand-ins de stubs/ (SEFAZ, licença, update e impressora), uma vez por execução, em portas livres de 127.0.0.1.</summary>
+public static class StandInsDeTeste
+{
+    public const string VersaoOferecida = "1.2.0";
+    public static readonly int PortaHttp = ServidorPdv.PortaFechada(), PortaImpressora = ServidorPdv.PortaFechada();
+    public static readonly string PastaTickets = Directory.CreateTempSubdirectory("vellaza_tickets_").FullName;
+    public static readonly string Url = $"http://127.0.0.1:{PortaHttp}";
+    private static readonly Lazy<Task> Inicio = new(() => Vellaza.Stubs.StandIns.IniciarAsync(
+        ["--porta", $"{PortaHttp}", "--porta-impressora", $"{PortaImpressora}", "--versao", VersaoOferecida, "--tickets", PastaTickets]));
+
+    public static Task Iniciar() => Inicio.Value;
+
+    /// <summary>Tickets recebidos pela impressora que mencionam o texto (espera a gravação por até 5 s).</summary>
+    public static async Task<List<string>> Tickets(string texto, int esperados)
+    {
+        List<string> achados = [];
+        for (var i = 0; i < 50 && achados.Count < esperados; i++, await Task.Delay(100))
+            achados = Directory.GetFiles(PastaTickets).Select(File.ReadAllText).Where(t => t.Contains(texto)).ToList();
+        return achados;
+    }
+}
+
 /// <summary>
 /// O servidor como o Program.cs o monta, com diretório de dados próprio e as impressoras apontadas para 127.0.0.1
 /// antes de qualquer impressão.
@@ -17,9 +39,9 @@ namespace Vellaza.PDVServer.Tests;
 public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public string DataDir { get; init; } = Directory.CreateTempSubdirectory("vellaza_teste_").FullName;
-    public string CloudUrl { get; init; } = $"http://127.0.0.1:{PortaFechada()}";
-    public string SefazUrl { get; init; } = $"http://127.0.0.1:{PortaFechada()}/ws/NFeAutorizacao4.asmx";
-    public int PortaImpressora { get; init; } = PortaFechada();
+    public string CloudUrl { get; init; } = StandInsDeTeste.Url;
+    public string SefazUrl { get; init; } = StandInsDeTeste.Url + "/ws/NfeAutorizacao/NFeAutorizacao4.asmx";
+    public int PortaImpressora { get; init; } = StandInsDeTeste.PortaImpressora;
     public HttpClient Api { get; private set; } = null!;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -32,6 +54,7 @@ public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        await StandInsDeTeste.Iniciar();
         Api = CreateClient();
         var config = await Api.Ok(HttpMethod.Get, "/api/v1/config");
         foreach (var imp in config["dispositivos"]!["impressoras"]!.AsArray())

@@ -93,8 +93,10 @@ public static class SefazTransmitter
             doc.LoadXml(soapXml);
 
             // XPath ignorando namespaces herméticos da SEFAZ
-            var cStatNode = doc.SelectSingleNode("//*[local-name()='cStat']");
-            var xMotivoNode = doc.SelectSingleNode("//*[local-name()='xMotivo']");
+            // O status da nota está em protNFe/infProt; o primeiro cStat da resposta síncrona é o do lote (104)
+            XmlNode escopo = doc.SelectSingleNode("//*[local-name()='infProt']") ?? doc;
+            var cStatNode = escopo.SelectSingleNode(".//*[local-name()='cStat']");
+            var xMotivoNode = escopo.SelectSingleNode(".//*[local-name()='xMotivo']");
             var nProtNode = doc.SelectSingleNode("//*[local-name()='nProt']");
 
             string cStat = cStatNode?.InnerText ?? "999";
