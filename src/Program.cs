@@ -242,4 +242,208 @@ api.MapGet("/vendas", (int? limite, OrderSaleService vendas) => vendas.ListarVen
 api.MapGet("/vendas/{id}", (string id, OrderSaleService vendas) =>
     vendas.ObterVendaPorId(id) is { } v ? Results.Ok(v) : Falha("Venda não encontrada."));
 
+// J15 NFC-e
+api.MapPost("/comandas/{id}/nfce", async (string id, OrderSaleService vendas) =>
+{
+    var r = await vendas.EmitirNfceComandaAsync(id);
+    return Responder(r.Sucesso, new { chave_acesso = r.ChaveAcesso, protocolo = r.Protocolo, status = r.Status }, r.Erro);
+});
+api.MapPost("/comandas/nfce/lote", async (LoteEmissaoComandasRequest req, OrderSaleService vendas) =>
+{
+    var resultados = new List<object>();
+    foreach (var id in req.ObterComandaIds())
+    {
+        var r = await vendas.EmitirNfceComandaAsync(id);
+        resultados.Add(new { comanda_id = id, sucesso = r.Sucesso, chave_acesso = r.ChaveAcesso, protocolo = r.Protocolo, status = r.Status, mensagem = r.Erro });
+    }
+    return resultados;
+});
+api.MapPost("/fiscal/lote", async (LoteEmissaoRequest req, OrderSaleService vendas, FiscalEmissionService fiscal) =>
+    await fiscal.EmitirEmLoteAsync(req.VendaIds.Select(vendas.ObterVendaPorId).OfType<VendaFinalizadaDto>().ToList()));
+api.MapGet("/fiscal/notas", (string? status, FiscalEmissionService fiscal) => fiscal.ListarHistorico(status));
+api.MapGet("/fiscal/notas/{chave}/xml", (string chave, FiscalEmissionService fiscal) =>
+    fiscal.ObterXmlProc(chave) is { } xml ? Results.Content(xml, "application/xml") : Falha("Nota fiscal não encontrada."));
+
+// J16 Cancelamento de NFC-e
+api.MapPost("/fiscal/notas/{chave}/cancelar", async (string chave, CancelarNotaApiRequest req, FiscalEmissionService fiscal) =>
+{
+    var r = await fiscal.CancelarNotaAsync(chave, req.Protocolo, req.Justificativa);
+    return Responder(r.Sucesso, r, r.XMotivo);
+});
+api.MapPost("/fiscal/cancelamento-lote", async (LoteCancelamentoApiRequest req, FiscalEmissionService fiscal) =>
+    await fiscal.CancelarEmLoteAsync(req.Itens.Select(i => (i.Chave, i.Protocolo)).ToList(), req.Justificativa));
+
+// J17 DANFE
+api.MapGet("/vendas/{id}/danfe", (string id, OrderSaleService vendas) =>
+    vendas.ObterVendaPorId(id) is { } v ? Html(DanfeReceiptFormatter.FormatarDanfeNfceHtml(v, vault.CarregarConfiguracao())) : Falha("Venda não encontrada."));
+
+// J18 Estornos
+api.MapPost("/vendas/{id}/estornos", async (string id, RealizarEstornoRequest req, HttpRequest http, OrderSaleService vendas, UserService usuarios) =>
+{
+    var r = await vendas.RealizarEstornoAsync(id, req, UsuarioLogado(http, usuarios));
+    return Responder(r.Sucesso, new { estorno = r.Estorno, venda = r.VendaAtualizada }, r.Erro);
+});
+api.MapGet("/estornos", (OrderSaleService vendas) => vendas.ListarEstornos());
+api.MapGet("/estornos/{id}", (string id, OrderSaleService vendas) =>
+    vendas.ObterEstornoPorId(id) is { } e ? Results.Ok(e) : Falha("Estorno não encontrado."));
+api.MapGet("/estornos/{id}/comprovante", (string id, OrderSaleService vendas) =>
+    vendas.ObterEstornoPorId(id) is { } e
+        ? Html(DanfeReceiptFormatter.FormatarComprovanteEstornoHtml(e, vendas.ObterVendaPorId(e.VendaId), vault.CarregarConfiguracao()))
+        : Falha("Estorno não encontrado."));
+
+// J19 Fechamento de caixa
+api.MapGet("/caixa/resumo", (CashClosingService caixa) => caixa.ObterResumoTurnoAtual());
+api.MapPost("/caixa/diagnostico", (SalvarFechamentoCaixaRequest req, CashClosingService caixa) =>
+    caixa.GerarDiagnosticoDivergencias(req.Maquinas, req.PixManual, req.DinheiroContado, req.FundoTrocoInicial, req.Sangrias,
+        DateTime.TryParse(req.DataHoraAbertura, out var abertura) ? abertura : null));
+api.MapPost("/caixa/fechamentos", (SalvarFechamentoCaixaRequest req, HttpRequest http, CashClosingService caixa, UserService usuarios) =>
+    UsuarioLogado(http, usuarios) is { } usuario ? Results.Ok(caixa.SalvarFechamentoCaixa(req, usuario)) : Results.Json(new { mensagem = "Login necessário para fechar o caixa." }, statusCode: 401));
+api.MapGet("/caixa/fechamentos", (CashClosingService caixa) => caixa.ListarFechamentos());
+api.MapGet("/caixa/fechamentos/{id}", (string id, CashClosingService caixa) =>
+    caixa.ObterFechamentoPorId(id) is { } f ? Results.Ok(f) : Falha("Fechamento não encontrado."));
+api.MapGet("/caixa/fechamentos/{id}/recibo", (string id, CashClosingService caixa) =>
+    caixa.ObterFechamentoPorId(id) is { } f ? Html(CashClosingService.GerarReciboTermicoFechamentoHtml(f, vault.CarregarConfiguracao())) : Falha("Fechamento não encontrado."));
+
+// J20 Pedidos de delivery
+api.MapGet("/delivery/pedidos", (string? status, DeliveryService delivery) => delivery.ListarPedidos(status));
+api.MapGet("/delivery/pedidos/{id}", (string id, DeliveryService delivery) =>
+    delivery.ObterPedido(id) is { } p ? Results.Ok(p) : Falha("Pedido não encontrado."));
+api.MapPost("/delivery/pedidos", (CriarPedidoDeliveryRequest req, DeliveryService delivery) => delivery.CriarPedido(req));
+api.MapPut("/delivery/pedidos/{id}/status", (string id, AtualizarStatusDeliveryRequest req, DeliveryService delivery) =>
+    delivery.AtualizarStatus(id, req) is { } p ? Results.Ok(p) : Falha("Pedido não encontrado."));
+api.MapPost("/delivery/pedidos/{id}/cancelar", (string id, MotivoCancelamentoRequest req, DeliveryService delivery) =>
+    Responder(delivery.CancelarPedido(id, req.Motivo), delivery.ObterPedido(id), "Pedido não encontrado."));
+api.MapPost("/delivery/taxa", (CalculoEntregaRequest req, DeliveryService delivery) =>
+    new { bairro = req.Bairro, taxa_entrega = delivery.CalcularTaxaBairro(req.Bairro), tempo_estimado_min = delivery.ObterTempoEstimadoBairro(req.Bairro) });
+api.MapGet("/delivery/pedidos/{id}/cupom", (string id, DeliveryService delivery) =>
+    delivery.ObterPedido(id) == null ? Falha("Pedido não encontrado.") : Html(delivery.GerarCupomTermicoEntrega(id)));
+
+// J21 Entregadores
+api.MapGet("/delivery/entregadores", (DeliveryService delivery) => delivery.ListarEntregadores());
+api.MapPost("/delivery/entregadores", (NovoEntregadorRequest req, DeliveryService delivery) => delivery.CriarOuAtualizarEntregador(req));
+api.MapPut("/delivery/entregadores/{id}", (string id, NovoEntregadorRequest req, DeliveryService delivery) => delivery.CriarOuAtualizarEntregador(req, id));
+api.MapDelete("/delivery/entregadores/{id}", (string id, DeliveryService delivery) =>
+    Responder(delivery.RemoverEntregador(id), new { id }, "Entregador não encontrado."));
+
+// J22 Loja online
+api.MapGet("/loja/info", (OnlineStoreSyncService loja) => loja.ObterInfoLojaOnline());
+api.MapGet("/loja/cardapio", (OnlineStoreSyncService loja) => loja.ObterCardapioLojaOnline());
+api.MapPost("/loja/taxa", (CalculoEntregaRequest req, OnlineStoreSyncService loja) => new { bairro = req.Bairro, taxa_entrega = loja.CalcularTaxaEntregaBairro(req.Bairro) });
+api.MapPost("/loja/heartbeat", (HeartbeatRequest req, OnlineStoreSyncService loja) =>
+{
+    loja.RegistrarHeartbeatPdv(req.Online);
+    return new { pdv_online = loja.IsPdvOnline() };
+});
+api.MapPost("/loja/pedidos", async (NovoPedidoOnlineRequest req, OnlineStoreSyncService loja) =>
+{
+    var (sucesso, venda, cobranca, erro) = await loja.CriarPedidoOnlineAsync(req);
+    return Responder(sucesso, new { venda, cobranca }, erro);
+});
+
+// J23 Webhook Asaas
+api.MapPost("/asaas/webhook", (AsaasWebhookPayload payload, AsaasPaymentService asaas) =>
+{
+    var r = asaas.ProcessarWebhook(payload);
+    return new { pago = r.IsPaid, referencia_externa = r.ExternalReference, status = r.Status, mensagem = r.Message };
+});
+
+// J24 Relatórios
+api.MapGet("/relatorios/vendas", (string? inicio, string? fim, string? modo, ReportingService relatorios) => relatorios.GerarResumoVendas(inicio!, fim!, modo ?? "operacional"));
+api.MapGet("/relatorios/motoboys", (string? inicio, string? fim, string? modo, ReportingService relatorios) => relatorios.GerarRelatorioMotoboys(inicio!, fim!, modo ?? "operacional"));
+api.MapGet("/relatorios/taxa-servico", (string? inicio, string? fim, string? modo, ReportingService relatorios) => relatorios.GerarRelatorioTaxaServico(inicio!, fim!, modo ?? "operacional"));
+api.MapGet("/relatorios/produtos", (string? inicio, string? fim, string? modo, ReportingService relatorios) => relatorios.GerarRelatorioProdutos(inicio!, fim!, modo ?? "operacional"));
+
+// J25 Usuários
+api.MapPost("/auth/login", (LoginRequest req, HttpContext ctx, UserService usuarios) =>
+{
+    var r = usuarios.Autenticar(req, ctx.Connection.RemoteIpAddress?.ToString());
+    return r.Sucesso ? Results.Ok(r) : Results.Json(r, statusCode: 401);
+});
+api.MapPost("/auth/primeiro-acesso", (TrocarSenhaPrimeiroAcessoRequest req, UserService usuarios) =>
+{
+    var r = usuarios.AlterarSenhaPrimeiroAcesso(req.UsuarioId ?? "", req.NovaSenha ?? "", req.NovoPin);
+    return Responder(r.Sucesso, r.UsuarioAtualizado, r.Mensagem);
+});
+api.MapGet("/auth/me", (HttpRequest http, UserService usuarios) =>
+    UsuarioLogado(http, usuarios) is { } u ? Results.Ok(u) : Results.Json(new { mensagem = "Sessão inválida ou expirada." }, statusCode: 401));
+api.MapPost("/auth/supervisor", (LoginRequest req, UserService usuarios) =>
+{
+    var r = usuarios.ValidarSupervisor(req.Pin, req.Senha);
+    return r.Autorizado ? Results.Ok(r) : Results.Json(r, statusCode: 401);
+});
+api.MapGet("/usuarios", (UserService usuarios) => usuarios.ListarTodos());
+api.MapGet("/usuarios/publico", (UserService usuarios) => usuarios.ListarPublico());
+api.MapGet("/usuarios/{id}", (string id, UserService usuarios) =>
+    usuarios.ObterPorId(id) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado."));
+api.MapPost("/usuarios", (CriarUsuarioRequest req, UserService usuarios) => usuarios.CriarUsuario(req));
+api.MapPut("/usuarios/{id}", (string id, AtualizarUsuarioRequest req, UserService usuarios) =>
+    usuarios.AtualizarUsuario(id, req) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado."));
+api.MapDelete("/usuarios/{id}", (string id, UserService usuarios) =>
+    Responder(usuarios.InativarUsuario(id), usuarios.ObterPorId(id), "Usuário não encontrado."));
+
+// J26 Integração de estoque
+api.MapGet("/estoque/feed", (StockIntegrationService estoque) => estoque.ObterFeedVendasPendentes());
+api.MapGet("/estoque/eventos", (string? status, StockIntegrationService estoque) => estoque.ObterHistoricoEventos(status));
+api.MapPost("/estoque/ack", (StockAckRequest req, StockIntegrationService estoque) =>
+{
+    var r = estoque.ConfirmarBaixaEstoque(req);
+    return Responder(r.Sucesso, r, r.Mensagem);
+});
+
+// J27 Dispositivos
+api.MapGet("/dispositivos/portas", (DeviceManagerService dispositivos) => dispositivos.ObterPortasSeriaisDisponiveis());
+api.MapGet("/dispositivos/balanca/peso", async (DeviceManagerService dispositivos) => await dispositivos.LerPesoBalancaAsync());
+api.MapPost("/dispositivos/impressoras/teste", async (ImpressoraConfigDto impressora, DeviceManagerService dispositivos) =>
+{
+    var r = await dispositivos.TestarImpressoraAsync(impressora);
+    return Responder(r.Sucesso, new { mensagem = r.Mensagem }, r.Mensagem);
+});
+
+// J28 Licença
+api.MapGet("/licenca", (LicenseManager licenca) =>
+{
+    var config = vault.CarregarConfiguracao();
+    return licenca.ObterStatusLicenca(config.Cnpj, config.RazaoSocial);
+});
+api.MapPost("/licenca/ativar", async (ActivateCloudRequest req, LicenseManager licenca) =>
+{
+    var r = await licenca.AtivarViaCloudAsync(req.Email, req.Senha, req.CloudUrl);
+    return Responder(r.Success, r.License, r.Message);
+});
+
+// J29 Endpoints da Vellaza Cloud
+api.MapGet("/sistema/endpoint", (ServerEndpointVault endpoints) => endpoints.CarregarConfiguracao());
+api.MapPut("/sistema/endpoint", (SetEndpointRequest req, ServerEndpointVault endpoints) =>
+{
+    endpoints.SalvarConfiguracao(new ServerEndpointConfig(req.CloudApiUrl, req.UpdateServerUrl, req.Ambiente ?? "PROVISORIO_TESTES"));
+    return endpoints.CarregarConfiguracao();
+});
+api.MapPost("/sistema/endpoint/importar", async (HttpRequest http, ServerEndpointVault endpoints) =>
+{
+    var r = await endpoints.ImportarArquivoAsync(http.Body);
+    return Responder(r.Sucesso, r.Config, r.Mensagem);
+});
+api.MapDelete("/sistema/endpoint", (ServerEndpointVault endpoints) =>
+{
+    endpoints.LimparConfiguracaoCustomizada();
+    return endpoints.CarregarConfiguracao();
+});
+
+// J30 Atualizações
+api.MapGet("/sistema/update/status", (UpdateService update) => update.ObterStatus());
+api.MapPost("/sistema/update/check", async (UpdateService update) => await update.ChecarAtualizacaoAsync());
+api.MapPost("/sistema/update/aplicar", async (UpdateApplyRequest req, UpdateService update) =>
+{
+    var r = await update.BaixarEAplicarAtualizacaoAsync(req.DownloadUrl, req.Sha256);
+    return Responder(r.Success, new { mensagem = r.Message }, r.Message);
+});
+api.MapPost("/sistema/update/patch", async (HttpRequest http, UpdateService update) =>
+{
+    var r = await update.AplicarPatchManualAsync(http.Body, "patch.zip");
+    return Responder(r.Success, new { mensagem = r.Message }, r.Message);
+});
+
+// J31 Pareamento na rede local
+api.MapGet("/pairing", (NetworkDiscoveryService descoberta) => descoberta.ObterPairingInfo(vault.CarregarConfiguracao().NomeFantasia));
+
 app.Run();

@@ -74,6 +74,16 @@ public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
         carregar_dados_exemplo = true
     });
 
+    public async Task AlterarConfig(Action<JsonObject> alterar)
+    {
+        var config = (JsonObject)await Api.Ok(HttpMethod.Get, "/api/v1/config");
+        alterar(config);
+        await Api.Ok(HttpMethod.Put, "/api/v1/config", config);
+    }
+
+    public async Task<string> Login(string login, string senha) =>
+        (await Api.Ok(HttpMethod.Post, "/api/v1/auth/login", new { login, senha }))["token"]!.GetValue<string>();
+
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
     public static int PortaFechada()
@@ -106,9 +116,9 @@ public static class Http
         return json!;
     }
 
-    public static async Task<string> Falha(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, HttpStatusCode esperado = HttpStatusCode.BadRequest)
+    public static async Task<string> Falha(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, HttpStatusCode esperado = HttpStatusCode.BadRequest, string? token = null)
     {
-        var (status, json) = await api.Pedir(metodo, url, corpo);
+        var (status, json) = await api.Pedir(metodo, url, corpo, token);
         Assert.Equal(esperado, status);
         return json!["mensagem"]!.GetValue<string>();
     }
