@@ -8,7 +8,6 @@ namespace Vellaza.PDVServer.Tests;
 public class CadastroTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
 
     [Fact]
     public async Task J1_setup_salva_a_empresa_cria_as_mesas_e_o_primeiro_produto()

@@ -8,13 +8,9 @@ namespace Vellaza.PDVServer.Tests;
 public class CaixaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsyncLifetime
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post;
 
     public Task InitializeAsync() => servidor.ConcluirSetup();
     public Task DisposeAsync() => Task.CompletedTask;
-
-    private static string Texto(JsonNode? no) => no!.GetValue<string>();
-    private static decimal Valor(JsonNode? no) => no!.GetValue<decimal>();
 
     private async Task<string> Venda(string forma, params object[] itens) =>
         Texto((await _api.Ok(Post, "/api/v1/vendas/balcao", new { identificador = "Caixa 1", forma_pagamento = forma, emitir_nfce = false, itens }))["id"]);

@@ -8,7 +8,6 @@ namespace Vellaza.PDVServer.Tests;
 public class DeliveryLojaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsyncLifetime
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
 
     public async Task InitializeAsync()
     {
@@ -17,9 +16,6 @@ public class DeliveryLojaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv
     }
 
     public Task DisposeAsync() => Task.CompletedTask;
-
-    private static string Texto(JsonNode? no) => no!.GetValue<string>();
-    private static decimal Valor(JsonNode? no) => no!.GetValue<decimal>();
 
     private Task<JsonNode> NovoPedido(string bairro, string? entregador = null) => _api.Ok(Post, "/api/v1/delivery/pedidos", new
     {

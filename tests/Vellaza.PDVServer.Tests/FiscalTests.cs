@@ -8,7 +8,6 @@ namespace Vellaza.PDVServer.Tests;
 public class FiscalTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsyncLifetime
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post;
 
     public async Task InitializeAsync()
     {
@@ -17,8 +16,6 @@ public class FiscalTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAs
     }
 
     public Task DisposeAsync() => Task.CompletedTask;
-
-    private static string Texto(JsonNode? no) => no!.GetValue<string>();
 
     private Task<JsonNode> VendaBalcao(bool emitirNfce, params object[] itens) =>
         _api.Ok(Post, "/api/v1/vendas/balcao", new { identificador = "Balcão", forma_pagamento = "DINHEIRO", emitir_nfce = emitirNfce, itens });

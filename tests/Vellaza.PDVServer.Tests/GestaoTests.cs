@@ -8,14 +8,10 @@ namespace Vellaza.PDVServer.Tests;
 public class GestaoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsyncLifetime
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
     private static readonly string Hoje = DateTime.Now.ToString("yyyy-MM-dd");
 
     public Task InitializeAsync() => servidor.ConcluirSetup();
     public Task DisposeAsync() => Task.CompletedTask;
-
-    private static string Texto(JsonNode? no) => no!.GetValue<string>();
-    private static decimal Valor(JsonNode? no) => no!.GetValue<decimal>();
 
     private static Task<JsonNode> VendaBalcao(HttpClient api, params object[] itens) =>
         api.Ok(Post, "/api/v1/vendas/balcao", new { identificador = "Balcão", forma_pagamento = "DINHEIRO", emitir_nfce = false, itens });
@@ -54,6 +50,7 @@ public class GestaoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAs
         var davi = motoboys["entregadores"]!.AsArray().First(e => Texto(e!["entregador_id"]) == entregador)!;
         Assert.Equal(1, davi["total_entregas"]!.GetValue<int>());
         Assert.Equal(40m + 6m, Valor(davi["total_repassar"]));   // diária + taxa de entrega do Centro
+        Assert.Equal((1, 40m), (motoboys["total_entregas"]!.GetValue<int>(), Valor(motoboys["total_diarias"])));
 
         var produtos = await api.Ok(Get, $"/api/v1/relatorios/produtos?{periodo}");
         Assert.Equal(3m, Valor(produtos["total_itens_vendidos"]));

@@ -98,6 +98,11 @@ public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
 
 public static class Http
 {
+    public static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
+
+    public static string Texto(JsonNode? no) => no!.GetValue<string>();
+    public static decimal Valor(JsonNode? no) => no!.GetValue<decimal>();
+
     public static async Task<(HttpStatusCode Status, JsonNode? Corpo)> Pedir(this HttpClient api, HttpMethod metodo, string url, object? corpo = null, string? token = null)
     {
         using var req = new HttpRequestMessage(metodo, url);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Vellaza.PDVServer.Tests.Http;
 
 namespace Vellaza.PDVServer.Tests;
 
@@ -9,9 +10,6 @@ namespace Vellaza.PDVServer.Tests;
 public class SistemaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
 {
     private readonly HttpClient _api = servidor.Api;
-    private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
-
-    private static string Texto(JsonNode? no) => no!.GetValue<string>();
 
     [Fact]
     public async Task J27_portas_balanca_e_teste_de_impressora_de_rede()

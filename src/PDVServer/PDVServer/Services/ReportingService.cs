@@ -236,7 +236,7 @@ namespace Vellaza.PDVServer.Services
                 ));
 
                 totalEntregasGlobais += qtdEntregas;
-                totalDiariasGlobais += totalTaxasEntrega;
+                totalDiariasGlobais += diariaCalculada;
                 totalRepasseGlobais += totalFinalRepassar;
             }
 
