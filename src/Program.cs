@@ -163,7 +163,7 @@ api.MapPost("/mesas/{id}/conta", (string id, TableComandaService mesas) =>
 });
 api.MapPost("/mesas/{id}/transferir", (string id, TransferirMesaRequest req, TableComandaService mesas) =>
 {
-    var r = mesas.TransferirComandaMesa(id, req.ObterNovaMesaId(), req.ObterMotivo(), req.ObterOperador());
+    var r = mesas.TransferirComandaMesa(id, req.ObterNovaMesaId(), req.ObterMotivo() ?? "", req.ObterOperador() ?? "");
     return Responder(r.Success, r.Comanda, r.ErrorMessage);
 });
 api.MapPost("/mesas/chamar-garcom", (ChamadaGarcomRequest req, TableComandaService mesas) =>
