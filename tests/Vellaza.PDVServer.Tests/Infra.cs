@@ -56,14 +56,15 @@ public class ServidorPdv : WebApplicationFactory<Program>, IAsyncLifetime
     {
         await StandInsDeTeste.Iniciar();
         Api = CreateClient();
-        var config = await Api.Ok(HttpMethod.Get, "/api/v1/config");
-        foreach (var imp in config["dispositivos"]!["impressoras"]!.AsArray())
+        await AlterarConfig(config =>
         {
-            imp!["endereco_ip"] = "127.0.0.1";
-            imp["porta_tcp"] = PortaImpressora;
-        }
-        config["inscricao_estadual"] = "123456789";
-        await Api.Ok(HttpMethod.Put, "/api/v1/config", config);
+            foreach (var imp in config["dispositivos"]!["impressoras"]!.AsArray())
+            {
+                imp!["endereco_ip"] = "127.0.0.1";
+                imp["porta_tcp"] = PortaImpressora;
+            }
+            config["inscricao_estadual"] = "123456789";
+        });
     }
 
     /// <summary>Primeiro acesso com 12 mesas e o cardápio de exemplo.</summary>
