@@ -51,6 +51,12 @@ static IResult Responder(bool sucesso, object? valor, string? erro) => sucesso ?
 static IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
 static UsuarioDto? UsuarioLogado(HttpRequest req, UserService usuarios) =>
     usuarios.ValidarToken(req.Headers.Authorization.ToString().Replace("Bearer ", "").Trim());
+static IResult? ExigirAdmin(HttpRequest req, UserService usuarios) => UsuarioLogado(req, usuarios) switch
+{
+    null => Results.Json(new { mensagem = "Login necessário." }, statusCode: 401),
+    { Perfil: "ADMIN" } => null,
+    _ => Results.Json(new { mensagem = "Acesso restrito ao administrador." }, statusCode: 403)
+};
 static ConfiguracaoDeliveryDto ConfigDelivery(StoreConfigDto c) =>
     new(c.TaxaEntregaPadrao, c.PedidoMinimo, c.TempoMedioEntregaMin, c.RegrasEntregaTexto ?? "", c.TaxasPorBairro ?? new());
 
@@ -79,7 +85,8 @@ api.MapPut("/config", (StoreConfigDto config) => { vault.SalvarConfiguracao(conf
 api.MapGet("/config/logo", () =>
 {
     var caminho = vault.CarregarConfiguracao().LogoLocalPath;
-    if (string.IsNullOrWhiteSpace(caminho) || !File.Exists(caminho)) return Falha("Logo não encontrado.");
+    if (string.IsNullOrWhiteSpace(caminho) || !File.Exists(caminho) ||
+        !Path.GetFullPath(caminho).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataDir)) + Path.DirectorySeparatorChar)) return Falha("Logo não encontrado.");
     new FileExtensionContentTypeProvider().TryGetContentType(caminho, out var tipo);
     return Results.File(Path.GetFullPath(caminho), tipo ?? "application/octet-stream");
 });
@@ -359,8 +366,9 @@ api.MapPost("/auth/login", (LoginRequest req, HttpContext ctx, UserService usuar
     var r = usuarios.Autenticar(req, ctx.Connection.RemoteIpAddress?.ToString());
     return r.Sucesso ? Results.Ok(r) : Results.Json(r, statusCode: 401);
 });
-api.MapPost("/auth/primeiro-acesso", (TrocarSenhaPrimeiroAcessoRequest req, UserService usuarios) =>
+api.MapPost("/auth/primeiro-acesso", (TrocarSenhaPrimeiroAcessoRequest req, HttpRequest http, UserService usuarios) =>
 {
+    if (UsuarioLogado(http, usuarios)?.Id != req.UsuarioId) return Results.Json(new { mensagem = "Login do próprio usuário necessário." }, statusCode: 401);
     var r = usuarios.AlterarSenhaPrimeiroAcesso(req.UsuarioId ?? "", req.NovaSenha ?? "", req.NovoPin);
     return Responder(r.Sucesso, r.UsuarioAtualizado, r.Mensagem);
 });
@@ -371,15 +379,15 @@ api.MapPost("/auth/supervisor", (LoginRequest req, UserService usuarios) =>
     var r = usuarios.ValidarSupervisor(req.Pin, req.Senha);
     return r.Autorizado ? Results.Ok(r) : Results.Json(r, statusCode: 401);
 });
-api.MapGet("/usuarios", (UserService usuarios) => usuarios.ListarTodos());
+api.MapGet("/usuarios", (HttpRequest http, UserService usuarios) => ExigirAdmin(http, usuarios) ?? Results.Ok(usuarios.ListarTodos()));
 api.MapGet("/usuarios/publico", (UserService usuarios) => usuarios.ListarPublico());
-api.MapGet("/usuarios/{id}", (string id, UserService usuarios) =>
-    usuarios.ObterPorId(id) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado."));
-api.MapPost("/usuarios", (CriarUsuarioRequest req, UserService usuarios) => usuarios.CriarUsuario(req));
-api.MapPut("/usuarios/{id}", (string id, AtualizarUsuarioRequest req, UserService usuarios) =>
-    usuarios.AtualizarUsuario(id, req) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado."));
-api.MapDelete("/usuarios/{id}", (string id, UserService usuarios) =>
-    Responder(usuarios.InativarUsuario(id), usuarios.ObterPorId(id), "Usuário não encontrado."));
+api.MapGet("/usuarios/{id}", (string id, HttpRequest http, UserService usuarios) =>
+    ExigirAdmin(http, usuarios) ?? (usuarios.ObterPorId(id) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado.")));
+api.MapPost("/usuarios", (CriarUsuarioRequest req, HttpRequest http, UserService usuarios) => ExigirAdmin(http, usuarios) ?? Results.Ok(usuarios.CriarUsuario(req)));
+api.MapPut("/usuarios/{id}", (string id, AtualizarUsuarioRequest req, HttpRequest http, UserService usuarios) =>
+    ExigirAdmin(http, usuarios) ?? (usuarios.AtualizarUsuario(id, req) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado.")));
+api.MapDelete("/usuarios/{id}", (string id, HttpRequest http, UserService usuarios) =>
+    ExigirAdmin(http, usuarios) ?? Responder(usuarios.InativarUsuario(id), usuarios.ObterPorId(id), "Usuário não encontrado."));
 
 // J26 Integração de estoque
 api.MapGet("/estoque/feed", (StockIntegrationService estoque) => estoque.ObterFeedVendasPendentes());
@@ -413,37 +421,44 @@ api.MapPost("/licenca/ativar", async (ActivateCloudRequest req, LicenseManager l
 
 // J29 Endpoints da Vellaza Cloud
 api.MapGet("/sistema/endpoint", (ServerEndpointVault endpoints) => endpoints.CarregarConfiguracao());
-api.MapPut("/sistema/endpoint", (SetEndpointRequest req, ServerEndpointVault endpoints) =>
+api.MapPut("/sistema/endpoint", (SetEndpointRequest req, HttpRequest http, ServerEndpointVault endpoints, UserService usuarios) =>
 {
+    if (ExigirAdmin(http, usuarios) is { } negado) return negado;
     endpoints.SalvarConfiguracao(new ServerEndpointConfig(req.CloudApiUrl, req.UpdateServerUrl, req.Ambiente ?? "PROVISORIO_TESTES"));
-    return endpoints.CarregarConfiguracao();
+    return Results.Ok(endpoints.CarregarConfiguracao());
 });
-api.MapPost("/sistema/endpoint/importar", async (HttpRequest http, ServerEndpointVault endpoints) =>
+api.MapPost("/sistema/endpoint/importar", async (HttpRequest http, ServerEndpointVault endpoints, UserService usuarios) =>
 {
+    if (ExigirAdmin(http, usuarios) is { } negado) return negado;
     var r = await endpoints.ImportarArquivoAsync(http.Body);
     return Responder(r.Sucesso, r.Config, r.Mensagem);
 });
-api.MapDelete("/sistema/endpoint", (ServerEndpointVault endpoints) =>
+api.MapDelete("/sistema/endpoint", (HttpRequest http, ServerEndpointVault endpoints, UserService usuarios) =>
 {
+    if (ExigirAdmin(http, usuarios) is { } negado) return negado;
     endpoints.LimparConfiguracaoCustomizada();
-    return endpoints.CarregarConfiguracao();
+    return Results.Ok(endpoints.CarregarConfiguracao());
 });
 
 // J30 Atualizações
 api.MapGet("/sistema/update/status", (UpdateService update) => update.ObterStatus());
 api.MapPost("/sistema/update/check", async (UpdateService update) => await update.ChecarAtualizacaoAsync());
-api.MapPost("/sistema/update/aplicar", async (UpdateApplyRequest req, UpdateService update) =>
+api.MapPost("/sistema/update/aplicar", async (UpdateApplyRequest req, HttpRequest http, UpdateService update, UserService usuarios) =>
 {
+    if (ExigirAdmin(http, usuarios) is { } negado) return negado;
     var r = await update.BaixarEAplicarAtualizacaoAsync(req.DownloadUrl, req.Sha256);
     return Responder(r.Success, new { mensagem = r.Message }, r.Message);
 });
-api.MapPost("/sistema/update/patch", async (HttpRequest http, UpdateService update) =>
+api.MapPost("/sistema/update/patch", async (HttpRequest http, UpdateService update, UserService usuarios) =>
 {
+    if (ExigirAdmin(http, usuarios) is { } negado) return negado;
     var r = await update.AplicarPatchManualAsync(http.Body, "patch.zip");
     return Responder(r.Success, new { mensagem = r.Message }, r.Message);
 });
 
 // J31 Pareamento na rede local
-api.MapGet("/pairing", (NetworkDiscoveryService descoberta) => descoberta.ObterPairingInfo(vault.CarregarConfiguracao().NomeFantasia));
+api.MapGet("/pairing", (HttpRequest http, NetworkDiscoveryService descoberta, UserService usuarios) => UsuarioLogado(http, usuarios) == null
+    ? Results.Json(new { mensagem = "Login necessário." }, statusCode: 401)
+    : Results.Ok(descoberta.ObterPairingInfo(vault.CarregarConfiguracao().NomeFantasia)));
 
 app.Run();

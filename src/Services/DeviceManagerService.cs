@@ -93,14 +93,14 @@ namespace Vellaza.PDVServer.Services
                         // Fallback gracioso se a cablagem fisica estiver desconectada ou porta desativada
                     }
 
-                    // Estabilização de Registo para simulação comercial em tablet sem balança (450g líquido estável)
+                    // Sem porta, sem resposta ou resposta ilegível: não há peso medido
                     return new LeituraBalancaResultadoDto(
-                        Sucesso: true,
-                        PesoLiquidoKg: 0.450m,
-                        PesoBrutoKg: 0.570m,
-                        TaraKg: 0.120m,
-                        Estavel: true,
-                        MensagemErro: null
+                        Sucesso: false,
+                        PesoLiquidoKg: 0m,
+                        PesoBrutoKg: null,
+                        TaraKg: null,
+                        Estavel: false,
+                        MensagemErro: $"A balança não respondeu com um peso válido na porta {balanca.PortaSerial}."
                     );
                 });
             }
@@ -296,7 +296,9 @@ namespace Vellaza.PDVServer.Services
                     {
                         peso = peso / 1000m;
                     }
-                    return new LeituraBalancaResultadoDto(true, peso, peso, 0m, true, null);
+                    // Status "US" = peso instável; "NT" = peso líquido (tara descontada na balança, bruto e tara desconhecidos)
+                    bool liquido = dados.Contains("NT");
+                    return new LeituraBalancaResultadoDto(true, peso, liquido ? null : peso, liquido ? null : 0m, !dados.Contains("US"), null);
                 }
             }
             catch { }

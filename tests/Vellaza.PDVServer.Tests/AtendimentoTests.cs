@@ -22,9 +22,11 @@ public class AtendimentoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
     public async Task J7_abre_pede_a_conta_transfere_e_chama_o_garcom()
     {
         var comanda = await AbrirMesa("M01");
+        Assert.StartsWith($"CMD-M01-{DateTime.Now:yyyyMMdd}-", comanda);   // o dia entra no id: a mesma hora de outro dia não repete
         Assert.Equal("OCUPADA", Texto((await _api.Ok(Get, "/api/v1/mesas/M01"))["status"]));
 
         Assert.Equal("CONTA", Texto((await _api.Ok(Post, "/api/v1/mesas/M01/conta"))["status"]));
+        Assert.Contains("já possui uma comanda aberta", await _api.Falha(Post, "/api/v1/mesas/M01/abrir", new { clienteNome = "Zé", pessoas = 1, garcom = "Carlos" }));
 
         var transferida = await _api.Ok(Post, "/api/v1/mesas/M01/transferir", new { nova_mesa_id = "M02", motivo = "Sol", operador = "Carlos" });
         Assert.Equal("M02", Texto(transferida["mesa_id"]));
@@ -106,6 +108,7 @@ public class AtendimentoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
 
         var quitada = await _api.Ok(Post, $"/api/v1/comandas/{comanda}/pagamentos", new { forma = "DINHEIRO", valor = 60m, pago_por = "Beto" });
         Assert.Equal("LIQUIDADA", Texto(quitada["status"]));
+        Assert.Equal("LIVRE", Texto((await _api.Ok(Get, "/api/v1/mesas/M06"))["status"]));
         Assert.Equal(2, quitada["pagamentos_registrados"]!.AsArray().Count);
         Assert.Contains("LIQUIDADA", await _api.Falha(Post, $"/api/v1/comandas/{comanda}/pagamentos", new { forma = "PIX", valor = 1m }));
     }
@@ -122,6 +125,12 @@ public class AtendimentoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
         Assert.StartsWith("000201", Texto(venda["pix_copia_e_cola"]));
         Assert.Equal("LIVRE", Texto((await _api.Ok(Get, "/api/v1/mesas/M07"))["status"]));
         Assert.Equal(Texto(venda["id"]), Texto((await _api.Ok(Get, $"/api/v1/comandas/{comanda}"))["venda_id"]));
+
+        var mesa12 = await AbrirMesa("M12");
+        await LancarRodada(mesa12, Item("PROD-PRATO-03", "Salmão", 1, 74.90m));
+        var fechamentos = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => _api.Pedir(Post, $"/api/v1/comandas/{mesa12}/fechar", new { forma_pagamento = "CREDITO", emitir_nfce = true })));
+        Assert.Single(fechamentos, f => f.Status == HttpStatusCode.OK);   // pedidos simultâneos: uma venda só
+        Assert.Single((await _api.Ok(Get, "/api/v1/vendas?limite=500")).AsArray(), v => Texto(v!["identificador"]).EndsWith(mesa12));
 
         var avulsa = Texto((await _api.Ok(Post, "/api/v1/comandas/avulsa", new { clienteNome = "Caio", localizacao = "Bar", pulseira = "", garcom = "Carlos" }))["comanda_id"]);
         await LancarRodada(avulsa, Item("PROD-DRINK-01", "Caipirinha", 2, 22m));
@@ -151,6 +160,8 @@ public class AtendimentoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
     {
         await AbrirMesa("M08", "P-800");
         await AbrirMesa("M09");
+        await _api.Ok(Post, "/api/v1/comandas/avulsa", new { clienteNome = "Lu", localizacao = "Piscina", pulseira = "P-801", garcom = "Carlos" });
+        Assert.Contains("P-801", await _api.Falha(Post, "/api/v1/mesas/M10/abrir", new { clienteNome = "Zé", pessoas = 1, garcom = "Carlos", pulseira = "P-801" }));
 
         Assert.Contains("já possui uma comanda aberta", await _api.Falha(Post, "/api/v1/mesas/M08/abrir", new { clienteNome = "Zé", pessoas = 1, garcom = "Carlos" }));
         Assert.Contains("P-800", await _api.Falha(Post, "/api/v1/mesas/M10/abrir", new { clienteNome = "Zé", pessoas = 1, garcom = "Carlos", pulseira = "P-800" }));

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Vellaza.PDVServer.Security;
 using static Vellaza.PDVServer.Tests.Http;
 
 namespace Vellaza.PDVServer.Tests;
@@ -43,6 +44,12 @@ public class CadastroTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>
         Assert.Equal("(24) 99999-0000", (await _api.Ok(Get, "/api/v1/config"))["telefone"]!.GetValue<string>());
         var (status, _) = await _api.Pedir(Get, "/api/v1/config/logo");
         Assert.Equal(HttpStatusCode.OK, status);
+        Assert.DoesNotContain(HardwareFingerprint.ObterHardwareId(), await File.ReadAllTextAsync(Path.Combine(servidor.DataDir, "vellaza_store_config.vault")));
+
+        config["logo_local_path"] = Path.Combine(Directory.CreateTempSubdirectory("vellaza_fora_").FullName, "logo.png");   // fora da pasta de dados
+        await File.WriteAllBytesAsync(config["logo_local_path"]!.GetValue<string>(), [0x89, 0x50, 0x4E, 0x47]);
+        await _api.Ok(Put, "/api/v1/config", config);
+        await _api.Falha(Get, "/api/v1/config/logo", esperado: HttpStatusCode.NotFound);
 
         await _api.Ok(Put, "/api/v1/config/delivery", new { taxa_entrega_padrao = 7.5m, pedido_minimo = 40m, tempo_medio_entrega_min = 55, regras_entrega = "Até 5 km" });
         var delivery = await _api.Ok(Get, "/api/v1/config/delivery");

@@ -58,8 +58,8 @@ public class CaixaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsy
     private static object Fechamento(decimal cartoes, decimal pixMaquina, decimal pixManual, decimal dinheiro) => new
     {
         data_hora_abertura = "", fundo_troco_inicial = 100m, dinheiro_contado = dinheiro + 100m, sangrias = 0m, pix_manual = pixManual,
-        maquinas = new[] { new { id = "stone", nome = "Stone", total_cartoes = cartoes, total_pix_maquininha = pixMaquina } },
-        observacoes = "Turno da noite", operador_id = "usr-caixa-01", operador_nome = "Operador de Caixa", operador_perfil = "CAIXA"
+        maquinas = new[] { new { id = "stone", nome = "Stone <Caixa 2>", total_cartoes = cartoes, total_pix_maquininha = pixMaquina } },
+        observacoes = "Turno da noite", operador_id = "usr-caixa-01", operador_nome = "Ana & Bia", operador_perfil = "CAIXA"
     };
 
     [Fact]
@@ -82,7 +82,10 @@ public class CaixaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAsy
         var id = Texto(fechamento["id"]);
         Assert.Contains((await _api.Ok(Get, "/api/v1/caixa/fechamentos")).AsArray(), f => Texto(f!["id"]) == id);
         Assert.Equal("Turno da noite", Texto((await _api.Ok(Get, $"/api/v1/caixa/fechamentos/{id}"))["observacoes"]));
-        Assert.Contains("FECHAMENTO DE CAIXA", Texto(await _api.Ok(Get, $"/api/v1/caixa/fechamentos/{id}/recibo")));
+        var recibo = Texto(await _api.Ok(Get, $"/api/v1/caixa/fechamentos/{id}/recibo"));
+        Assert.Contains("FECHAMENTO DE CAIXA", recibo);
+        Assert.Contains("Stone &lt;Caixa 2&gt; (Cartões)", recibo);   // nomes digitados saem como texto no HTML
+        Assert.Contains("<strong>Operador:</strong> Ana &amp; Bia (CAIXA)", recibo);
     }
 
     [Fact]

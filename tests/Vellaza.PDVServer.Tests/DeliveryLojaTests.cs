@@ -83,6 +83,7 @@ public class DeliveryLojaTests(ServidorPdv servidor) : IClassFixture<ServidorPdv
         Assert.Equal("EM_ROTA", await StatusEntregador(entregador));
         var final = await Status(entregue, "ENTREGUE");
         Assert.NotNull(final["entregue_em"]);
+        await Status(entregue, "ENTREGUE");   // reenvio do status não conta outra entrega
         Assert.Equal("DISPONIVEL", await StatusEntregador(entregador));
 
         var cancelado = Texto((await NovoPedido("Caborê"))["id"]);

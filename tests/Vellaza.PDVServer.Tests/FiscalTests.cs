@@ -90,8 +90,37 @@ public class FiscalTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAs
     }
 
     [Fact]
+    public async Task Vendas_simultaneas_recebem_codigo_e_numero_de_nfce_distintos()
+    {
+        var vendas = await Task.WhenAll(Enumerable.Range(1, 3).Select(i => VendaBalcao(true, Item("PROD-BURGER-01", "Burger Smash", i, 36.90m))));
+
+        Assert.Equal(3, vendas.Select(v => Texto(v["codigo_venda"])).Distinct().Count());
+        Assert.Equal(3, vendas.Select(v => Texto(v["fiscal_chave_acesso"]).Substring(25, 9)).Distinct().Count());   // nNF dentro da chave
+    }
+
+    [Fact]
+    public async Task Comanda_cujo_id_esta_no_identificador_de_outra_venda_nao_pega_essa_venda()
+    {
+        var comanda = Texto((await _api.Ok(Post, "/api/v1/comandas/avulsa", new { clienteNome = "Lia", localizacao = "Deck", pulseira = "", garcom = "Carlos" }))["comanda_id"]);
+        await _api.Ok(Post, $"/api/v1/comandas/{comanda}/rodadas", new { itens = new[] { Item("PROD-PRATO-03", "Salmão", 1, 74.90m) }, garcom = "Carlos" });
+        await _api.Ok(Post, $"/api/v1/comandas/{comanda}/pagamentos", new { forma = "PIX", valor = 82.39m });
+        var outra = await _api.Ok(Post, "/api/v1/vendas/balcao", new { identificador = comanda + "-2", forma_pagamento = "DINHEIRO", emitir_nfce = false, itens = new[] { Item("PROD-BEB-05", "Água", 1, 5m) } });
+
+        await _api.Ok(Post, $"/api/v1/comandas/{comanda}/nfce");
+        var vendaDaComanda = Texto((await _api.Ok(Get, $"/api/v1/comandas/{comanda}"))["venda_id"]);
+        Assert.NotEqual(Texto(outra["id"]), vendaDaComanda);
+        Assert.Null((await _api.Ok(Get, $"/api/v1/vendas/{Texto(outra["id"])}"))["fiscal_chave_acesso"]);
+
+        var estorno = await _api.Ok(Post, $"/api/v1/vendas/{comanda}/estornos", new { tipo = "PARCIAL", valor = 10m, forma_original = "PIX", forma_estorno = "PIX", chave_pix_comprovante = "", motivo = "Prato trocado", supervisor_pin = "123456" });
+        Assert.Equal(vendaDaComanda, Texto(estorno["estorno"]!["venda_id"]));
+    }
+
+    [Fact]
     public async Task Nfce_rejeitada_por_cnpj_invalido_ou_item_st_sem_cest()
     {
+        var cpfCurto = await _api.Ok(Post, "/api/v1/vendas/balcao", new { identificador = "Balcão", forma_pagamento = "DINHEIRO", emitir_nfce = true, cpf_cnpj_cliente = "123.456.789-0", itens = new[] { Item("PROD-BURGER-01", "Burger", 1, 36.90m) } });
+        Assert.Equal("REJEITADA", Texto(cpfCurto["fiscal_status"]));
+
         var itemSt = new { id_item = "", tipo = "normal", produto_id = "PROD-BEB-01", nome = "Coca-Cola Zero", quantidade = 1, preco_unitario = 7.5m, fiscal = new { ncm = "22021000", cfop = "5405", csosn = "500" } };
         Assert.Contains("CEST", await _api.Falha(Post, $"/api/v1/comandas/{await ComandaFechada(itemSt)}/nfce"));
 

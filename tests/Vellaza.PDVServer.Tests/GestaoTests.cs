@@ -78,27 +78,41 @@ public class GestaoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAs
     public async Task J25_login_sessao_supervisor_e_cadastro_de_usuarios()
     {
         var login = await _api.Ok(Post, "/api/v1/auth/login", new { login = "admin", pin = "123456" });
-        Assert.Equal("usr-admin-01", Texto((await _api.Ok(Get, "/api/v1/auth/me", token: Texto(login["token"])))["id"]));
+        var admin = Texto(login["token"]);
+        Assert.True(login["precisa_mudar_senha"]!.GetValue<bool>());   // senha padrão da instalação
+        Assert.Equal("usr-admin-01", Texto((await _api.Ok(Get, "/api/v1/auth/me", token: admin))["id"]));
         await _api.Falha(Get, "/api/v1/auth/me", esperado: HttpStatusCode.Unauthorized);
+        await _api.Falha(Post, "/api/v1/auth/login", new { login = "admin", pin = "1234" }, HttpStatusCode.Unauthorized);   // só o que está gravado vale
+        await _api.Falha(Post, "/api/v1/auth/login", new { login = "contador", senha = "contador2026" }, HttpStatusCode.Unauthorized);
 
         Assert.True((await _api.Ok(Post, "/api/v1/auth/supervisor", new { pin = "123456" }))["autorizado"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Pedir(Post, "/api/v1/auth/supervisor", new { pin = "2222" })).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Pedir(Post, "/api/v1/auth/supervisor", new { senha = "admin123" })).Status);
 
-        var rita = await _api.Ok(Post, "/api/v1/usuarios", new { nome = "Rita", login = "Rita", perfil = "garcom", pin = "4321", senha = "rita2026" });
+        await _api.Falha(Post, "/api/v1/usuarios", new { nome = "Intruso", login = "intruso", perfil = "admin", senha = "x" }, HttpStatusCode.Unauthorized);
+        await _api.Falha(Get, "/api/v1/usuarios", esperado: HttpStatusCode.Unauthorized);
+        var rita = await _api.Ok(Post, "/api/v1/usuarios", new { nome = "Rita", login = "Rita", perfil = "garcom", pin = "4321", senha = "rita2026" }, admin);
         var id = Texto(rita["id"]);
-        Assert.True((await _api.Ok(Post, "/api/v1/auth/login", new { login = "rita", senha = "rita2026" }))["precisa_mudar_senha"]!.GetValue<bool>());
-        await _api.Ok(Post, "/api/v1/auth/primeiro-acesso", new { usuario_id = id, nova_senha = "nova-senha" });
-        Assert.False((await _api.Ok(Post, "/api/v1/auth/login", new { login = "rita", senha = "nova-senha" }))["precisa_mudar_senha"]!.GetValue<bool>());
+        await _api.Falha(Get, $"/api/v1/usuarios/{id}", esperado: HttpStatusCode.Forbidden, token: await servidor.Login("caixa", "caixa123"));
+        var sessaoRita = await _api.Ok(Post, "/api/v1/auth/login", new { login = "rita", senha = "rita2026" });
+        Assert.True(sessaoRita["precisa_mudar_senha"]!.GetValue<bool>());
+        await _api.Falha(Post, "/api/v1/auth/primeiro-acesso", new { usuario_id = "usr-admin-01", nova_senha = "tomada" }, HttpStatusCode.Unauthorized, Texto(sessaoRita["token"]));
+        await _api.Ok(Post, "/api/v1/auth/primeiro-acesso", new { usuario_id = id, nova_senha = "nova-senha" }, Texto(sessaoRita["token"]));
+        var nova = await _api.Ok(Post, "/api/v1/auth/login", new { login = "rita", senha = "nova-senha" });
+        Assert.False(nova["precisa_mudar_senha"]!.GetValue<bool>());
 
-        var caixa = await _api.Ok(Put, $"/api/v1/usuarios/{id}", new { nome = "Rita Souza", login = "rita", perfil = "CAIXA" });
+        var caixa = await _api.Ok(Put, $"/api/v1/usuarios/{id}", new { nome = "Rita Souza", login = "rita", perfil = "CAIXA", nova_senha = "trocada-pelo-admin" }, admin);
         Assert.Contains("caixa.fechamento", caixa["permissoes"]!.AsArray().Select(p => Texto(p)));
         Assert.Contains((await _api.Ok(Get, "/api/v1/usuarios/publico")).AsArray(), u => Texto(u!["id"]) == id);
+        await _api.Falha(Get, "/api/v1/auth/me", esperado: HttpStatusCode.Unauthorized, token: Texto(nova["token"]));   // senha trocada: sessão antiga cai
+        var ativa = await servidor.Login("rita", "trocada-pelo-admin");
 
-        await _api.Ok(Delete, $"/api/v1/usuarios/{id}");
-        Assert.False((await _api.Ok(Get, $"/api/v1/usuarios/{id}"))["ativo"]!.GetValue<bool>());
+        await _api.Ok(Delete, $"/api/v1/usuarios/{id}", token: admin);
+        await _api.Falha(Get, "/api/v1/auth/me", esperado: HttpStatusCode.Unauthorized, token: ativa);
+        Assert.False((await _api.Ok(Get, $"/api/v1/usuarios/{id}", token: admin))["ativo"]!.GetValue<bool>());
         Assert.DoesNotContain((await _api.Ok(Get, "/api/v1/usuarios/publico")).AsArray(), u => Texto(u!["id"]) == id);
-        Assert.Contains((await _api.Ok(Get, "/api/v1/usuarios")).AsArray(), u => Texto(u!["id"]) == id);
-        await _api.Falha(Get, "/api/v1/usuarios/usr-nao-existe", esperado: HttpStatusCode.NotFound);
+        Assert.Contains((await _api.Ok(Get, "/api/v1/usuarios", token: admin)).AsArray(), u => Texto(u!["id"]) == id);
+        await _api.Falha(Get, "/api/v1/usuarios/usr-nao-existe", esperado: HttpStatusCode.NotFound, token: admin);
     }
 
     [Fact]
@@ -111,7 +125,12 @@ public class GestaoTests(ServidorPdv servidor) : IClassFixture<ServidorPdv>, IAs
         Assert.True(bloqueio!["bloqueado"]!.GetValue<bool>());
         Assert.True((await _api.Pedir(Post, "/api/v1/auth/login", new { login = "garcom", senha = "garcom123" })).Corpo!["bloqueado"]!.GetValue<bool>());
 
-        Assert.Contains("pelo menos 4", await _api.Falha(Post, "/api/v1/auth/primeiro-acesso", new { usuario_id = "usr-caixa-01", nova_senha = "abc" }));
+        for (var i = 1; i <= 5; i++)   // o mesmo usuário por id, com o campo login trocado a cada tentativa
+            await _api.Pedir(Post, "/api/v1/auth/login", new { usuario_id = "usr-contador-01", login = $"outro{i}", senha = "errada" });
+        Assert.True((await _api.Pedir(Post, "/api/v1/auth/login", new { usuario_id = "usr-contador-01", senha = "contador123" })).Corpo!["bloqueado"]!.GetValue<bool>());
+
+        var caixa = await servidor.Login("caixa", "caixa123");
+        Assert.Contains("pelo menos 4", await _api.Falha(Post, "/api/v1/auth/primeiro-acesso", new { usuario_id = "usr-caixa-01", nova_senha = "abc" }, token: caixa));
     }
 
     [Fact]

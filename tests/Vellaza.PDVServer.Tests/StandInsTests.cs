@@ -86,5 +86,13 @@ public class ContingenciaTests(ServidorSemSefaz servidor) : IClassFixture<Servid
         var nfeProc = servidor.Services.GetRequiredService<FiscalEmissionService>().ObterXmlProc(chave)!;
         Assert.Contains("<tpEmis>9</tpEmis>", nfeProc);
         Assert.Contains($"<chNFe>{chave}</chNFe>", nfeProc);
+
+        // QR Code offline: chave|2|tpAmb|dia|vNF|digVal|idCsc|hash, o mesmo no XML
+        var qr = venda["fiscal_qr_code"]!.GetValue<string>();
+        var p = qr.Split("?p=")[1].Split('|');
+        var digest = XDocument.Parse(nfeProc).Descendants().First(e => e.Name.LocalName == "DigestValue").Value;
+        var dhEmi = XDocument.Parse(nfeProc).Descendants().First(e => e.Name.LocalName == "dhEmi").Value;
+        Assert.Equal([chave, "2", "2", dhEmi[8..10], "78.80", Convert.ToHexStringLower(System.Text.Encoding.UTF8.GetBytes(digest)), "1"], p[..7]);
+        Assert.Contains($"<qrCode>{qr}</qrCode>", nfeProc);
     }
 }

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Vellaza.PDVServer.Fiscal;
@@ -20,6 +22,7 @@ namespace Vellaza.PDVServer.Services;
         private readonly string _invoicesFilePath;
         private readonly List<NfeEmissaoResultado> _invoicesHistory = new();
         private readonly object _lock = new();
+        private long _ultimoNumeroNfce;
 
         public FiscalEmissionService(StoreConfigVault vault, string? dataDirectory = null, LicenseManager? licenseManager = null)
         {
@@ -154,11 +157,18 @@ namespace Vellaza.PDVServer.Services;
 
             sw.Stop();
 
-            // 4. Compilação do QR Code de Consulta Pública oficial da NFC-e
+            // 4. Compilação do QR Code de Consulta Pública oficial da NFC-e (em contingência leva dia, valor e digest da nota assinada)
+            string Tag(string nome) => Regex.Match(xmlAssinado, $"<{nome}>(.*?)</{nome}>").Groups[1].Value;
             string qrCode = QrCodeGenerator.GerarUrlQrCodeNfce(
                 chaveAcesso, config.CodigoUfIbge ?? "33", config.Ambiente, config.IdCsc ?? "1", config.Csc ?? "CODIGO-CSC-HOMOLOGACAO",
-                status == "CONTINGENCIA", 0.0m, null, null
+                status == "CONTINGENCIA", decimal.TryParse(Tag("vNF"), NumberStyles.Number, CultureInfo.InvariantCulture, out var vNF) ? vNF : 0m, Tag("DigestValue"), Tag("dhEmi")
             );
+            if (status == "CONTINGENCIA" && xmlProc != null)
+            {
+                // O qrCode do infNFeSupl (fora da assinatura) foi montado antes do digest existir
+                xmlAssinado = Regex.Replace(xmlAssinado, "<qrCode>.*?</qrCode>", $"<qrCode>{qrCode}</qrCode>");
+                xmlProc = Regex.Replace(xmlProc, "<qrCode>.*?</qrCode>", $"<qrCode>{qrCode}</qrCode>");
+            }
 
             var res = new NfeEmissaoResultado(
                 (status == "AUTORIZADA" || status == "CONTINGENCIA"),
@@ -295,8 +305,10 @@ namespace Vellaza.PDVServer.Services;
         {
             lock (_lock)
             {
-                // Simula sequência auto-incremental a partir do histórico na homologação
-                return 1000 + _invoicesHistory.Count + 1;
+                // Sequência auto-incremental a partir do maior número do histórico (nNF na chave), reservada aqui
+                // para que emissões simultâneas não recebam o mesmo número antes de a primeira ser salva
+                _ultimoNumeroNfce = Math.Max(_ultimoNumeroNfce, _invoicesHistory.Select(n => long.Parse(n.ChaveAcesso.Substring(25, 9))).DefaultIfEmpty(1000).Max()) + 1;
+                return _ultimoNumeroNfce;
             }
         }
 
@@ -331,7 +343,7 @@ namespace Vellaza.PDVServer.Services;
                     }
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         private void PersistirHistorico()
@@ -341,6 +353,6 @@ namespace Vellaza.PDVServer.Services;
                 string json = JsonSerializer.Serialize(_invoicesHistory, new JsonSerializerOptions { WriteIndented = true });
                 AtomicFileWriter.WriteAllTextAtomic(_invoicesFilePath, json);
             }
-            catch { }
+            catch { throw; }
         }
     }

@@ -61,7 +61,8 @@ public class NetworkDiscoveryService : IDisposable
                 // Se o celular enviar algo como "VELLAZA_DISCOVER_PDV" ou "VELLAZA_PING"
                 if (message.Contains("VELLAZA_DISCOVER_PDV") || message.Contains("VELLAZA_PING"))
                 {
-                    var beacon = ObterBeacon(nomeLoja);
+                    // A resposta à descoberta na rede não leva o segredo de pareamento nem o ID de hardware (o pareamento é pelo QR de /pairing)
+                    var beacon = ObterBeacon(nomeLoja) with { HardwareId = "", PairingToken = "", PairingUri = "" };
                     string json = JsonSerializer.Serialize(beacon);
                     byte[] response = Encoding.UTF8.GetBytes(json);
                     

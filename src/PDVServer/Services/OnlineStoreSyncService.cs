@@ -108,7 +108,7 @@ namespace Vellaza.PDVServer.Services
         public decimal CalcularTaxaEntregaBairro(string bairro)
         {
             var config = _vault.CarregarConfiguracao();
-            var taxas = config.TaxasPorBairro;
+            var taxas = ObterInfoLojaOnline().TaxasPorBairro; // a mesma tabela exibida em /loja/info
 
             if (taxas != null && taxas.Count > 0)
             {

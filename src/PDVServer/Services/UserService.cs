@@ -50,7 +50,7 @@ public class UserService
                             Telefone: "(11) 98888-2222",
                             Perfil: "GERENTE",
                             TipoConta: "LOCAL",
-                            PrecisaMudarSenha: false,
+                            PrecisaMudarSenha: true,
                             Ativo: true,
                             DescontoMaximoPercentual: 5.0m,
                             PodeCancelarItens: true,
@@ -80,7 +80,8 @@ public class UserService
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"[UserService] Erro ao carregar users.json: {ex.Message}. Recriando seed padrão.");
+            Console.WriteLine($"[UserService] Erro ao carregar users.json: {ex.Message}.");
+            throw;
         }
 
         CriarSeedPadrao();
@@ -99,7 +100,7 @@ public class UserService
             Telefone: "(11) 99999-0000",
             Perfil: "ADMIN",
             TipoConta: "VELLAZA_ADMIN",
-            PrecisaMudarSenha: false,
+            PrecisaMudarSenha: true,
             Ativo: true,
             DescontoMaximoPercentual: 100.0m,
             PodeCancelarItens: true,
@@ -130,7 +131,7 @@ public class UserService
             Telefone: "(11) 98888-1111",
             Perfil: "CAIXA",
             TipoConta: "LOCAL",
-            PrecisaMudarSenha: false, // Senha padrão de testes local
+            PrecisaMudarSenha: true, // Senha padrão: trocada no primeiro acesso
             Ativo: true,
             DescontoMaximoPercentual: 10.0m,
             PodeCancelarItens: false,
@@ -160,7 +161,7 @@ public class UserService
             Telefone: "(11) 97777-2222",
             Perfil: "GARCOM",
             TipoConta: "LOCAL",
-            PrecisaMudarSenha: false,
+            PrecisaMudarSenha: true,
             Ativo: true,
             DescontoMaximoPercentual: 0.0m,
             PodeCancelarItens: false,
@@ -189,7 +190,7 @@ public class UserService
             Telefone: "(11) 96666-3333",
             Perfil: "CONTADOR",
             TipoConta: "VELLAZA_CONVITE",
-            PrecisaMudarSenha: false,
+            PrecisaMudarSenha: true,
             Ativo: true,
             DescontoMaximoPercentual: 0.0m,
             PodeCancelarItens: false,
@@ -329,6 +330,7 @@ public class UserService
 
         _usuarios[id] = atualizado;
         PersistirEmDisco();
+        if (novoSenhaHash != u.SenhaHash || novoPinHash != u.PinHash) RevogarSessoes(id);
         return atualizado.ToDto();
     }
 
@@ -345,7 +347,7 @@ public class UserService
     public LoginResponseDto Autenticar(LoginRequest req, string? clientIp = null)
     {
         var ip = string.IsNullOrWhiteSpace(clientIp) ? "127.0.0.1" : clientIp.Trim();
-        var loginKey = (req.Login ?? req.UsuarioId ?? "anonimo").Trim().ToLowerInvariant();
+        var loginKey = (!string.IsNullOrWhiteSpace(req.UsuarioId) ? req.UsuarioId : req.Login ?? "anonimo").Trim().ToLowerInvariant();
         var trackerKey = $"{ip}:{loginKey}";
 
         // 1. Verificar Bloqueio por Brute-Force
@@ -393,14 +395,7 @@ public class UserService
         if (!string.IsNullOrWhiteSpace(req.Pin))
         {
             var pinFornecido = req.Pin.Trim();
-            // Bypass para testes iniciais do admin
-            if ((u.Login == "admin" && (pinFornecido == "123456" || pinFornecido == "1234")) ||
-                (u.Login == "caixa" && pinFornecido == "1111") ||
-                (u.Login == "garcom" && pinFornecido == "2222"))
-            {
-                credencialValida = true;
-            }
-            else if (!string.IsNullOrWhiteSpace(u.PinHash))
+            if (!string.IsNullOrWhiteSpace(u.PinHash))
             {
                 var hash = HashPinOuSenha(pinFornecido, u.Salt);
                 if (hash == u.PinHash) credencialValida = true;
@@ -410,12 +405,7 @@ public class UserService
         if (!credencialValida && !string.IsNullOrWhiteSpace(req.Senha))
         {
             var senhaFornecida = req.Senha.Trim();
-            if ((u.Login == "admin" && (senhaFornecida == "123456" || senhaFornecida == "admin123")) ||
-                (u.Perfil == "CONTADOR" && (senhaFornecida == "contador123" || senhaFornecida == "contador2026")))
-            {
-                credencialValida = true;
-            }
-            else if (!string.IsNullOrWhiteSpace(u.SenhaHash))
+            if (!string.IsNullOrWhiteSpace(u.SenhaHash))
             {
                 var hash = HashPinOuSenha(senhaFornecida, u.Salt);
                 if (hash == u.SenhaHash) credencialValida = true;
@@ -516,8 +506,15 @@ public class UserService
 
         _usuarios[usuarioId] = atualizado;
         PersistirEmDisco();
+        RevogarSessoes(usuarioId);
 
         return (true, "Senha alterada com sucesso! Bem-vindo ao sistema.", atualizado.ToDto());
+    }
+
+    private void RevogarSessoes(string usuarioId)
+    {
+        foreach (var sessao in _sessoesAtivas.Where(s => s.Value.UsuarioId == usuarioId))
+            _sessoesAtivas.TryRemove(sessao.Key, out _);
     }
 
     public SupervisorAuthResponseDto ValidarSupervisor(string? pin, string? senha = null)
@@ -535,16 +532,6 @@ public class UserService
 
         foreach (var sup in supervisores)
         {
-            // Backdoor fixo para testes locais / admin inicial
-            if (sup.Login == "admin" && (pinOuSenha == "123456" || pinOuSenha == "admin123"))
-            {
-                return new SupervisorAuthResponseDto(true, "Ação autorizada pelo Administrador Geral.", sup.Nome, sup.Id, sup.Perfil);
-            }
-            if (sup.Login == "gerente" && (pinOuSenha == "3333" || pinOuSenha == "gerente123"))
-            {
-                return new SupervisorAuthResponseDto(true, "Ação autorizada pelo Gerente Operacional.", sup.Nome, sup.Id, sup.Perfil);
-            }
-
             // Verifica hash PIN
             if (!string.IsNullOrWhiteSpace(sup.PinHash))
             {
@@ -575,9 +562,9 @@ public class UserService
 
         if (_sessoesAtivas.TryGetValue(token, out var sessao))
         {
-            if (sessao.Expiracao > DateTime.UtcNow)
+            if (sessao.Expiracao > DateTime.UtcNow && _usuarios.TryGetValue(sessao.UsuarioId, out var u) && u.Ativo)
             {
-                return ObterPorId(sessao.UsuarioId);
+                return u.ToDto();
             }
             _sessoesAtivas.TryRemove(token, out _);
         }

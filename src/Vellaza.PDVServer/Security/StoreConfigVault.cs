@@ -46,7 +46,7 @@ public class StoreConfigVault
             NonceB64: Convert.ToBase64String(nonce),
             TagB64: Convert.ToBase64String(tag),
             PayloadB64: Convert.ToBase64String(ciphertext),
-            HardwareIdHash: HardwareFingerprint.ObterHardwareId(),
+            HardwareIdHash: Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(HardwareFingerprint.ObterHardwareId()))),
             AtualizadoEm: DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
         );
 

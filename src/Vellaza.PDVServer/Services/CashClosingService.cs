@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using Vellaza.PDVServer.Models;
 using Vellaza.PDVServer.Security;
@@ -335,7 +336,7 @@ public class CashClosingService
                 }
             }
         }
-        catch { }
+        catch { throw; }
     }
 
     private void PersistirFechamentos()
@@ -346,20 +347,22 @@ public class CashClosingService
             var json = JsonSerializer.Serialize(_closings, options);
             AtomicFileWriter.WriteAllTextAtomic(_closingsFilePath, json);
         }
-        catch { }
+        catch { throw; }
     }
+
+    private static string Html(string? texto) => WebUtility.HtmlEncode(texto ?? string.Empty);
 
     // Gera o laudo térmico 280px de fechamento de caixa
     public static string GerarReciboTermicoFechamentoHtml(FechamentoCaixaDto c, StoreConfigDto cfg)
     {
         var maquinasHtml = string.Join("", c.Maquinas.Select(m => $@"
             <div style=""display: flex; justify-content: space-between; font-size: 11px; margin-bottom: 2px;"">
-                <span>{m.Nome} (Cartões):</span>
+                <span>{Html(m.Nome)} (Cartões):</span>
                 <span>R$ {m.TotalCartoes:F2}</span>
             </div>
             {(m.TotalPixMaquininha > 0 ? $@"
             <div style=""display: flex; justify-content: space-between; font-size: 11px; margin-bottom: 2px; color: #555;"">
-                <span>↳ {m.Nome} (Pix):</span>
+                <span>↳ {Html(m.Nome)} (Pix):</span>
                 <span>R$ {m.TotalPixMaquininha:F2}</span>
             </div>" : "")}
         "));
@@ -377,9 +380,9 @@ public class CashClosingService
 
             <div style=""font-size: 11px; margin-bottom: 8px;"">
                 <div><strong>Fechado em:</strong> {c.DataHoraFechamento}</div>
-                <div><strong>Início Turno:</strong> {c.DataHoraAbertura}</div>
-                <div><strong>Operador:</strong> {c.OperadorNome} ({c.OperadorPerfil})</div>
-                {(c.SupervisorNome != null ? $"<div><strong>Supervisor:</strong> {c.SupervisorNome}</div>" : "")}
+                <div><strong>Início Turno:</strong> {Html(c.DataHoraAbertura)}</div>
+                <div><strong>Operador:</strong> {Html(c.OperadorNome)} ({Html(c.OperadorPerfil)})</div>
+                {(c.SupervisorNome != null ? $"<div><strong>Supervisor:</strong> {Html(c.SupervisorNome)}</div>" : "")}
             </div>
 
             <div style=""border-top: 1px dashed #000; border-bottom: 1px dashed #000; padding: 6px 0; margin-bottom: 8px;"">
@@ -446,18 +449,18 @@ public class CashClosingService
             {(c.EstornosIncluidos != null && c.EstornosIncluidos.Count > 0 ? $@"
             <div style=""border-bottom: 1px dashed #000; padding-bottom: 6px; margin-bottom: 8px; font-size: 10px;"">
                 <div style=""font-weight: bold; margin-bottom: 2px;"">ESTORNOS DO TURNO ({c.EstornosIncluidos.Count}):</div>
-                {string.Join("", c.EstornosIncluidos.Select(e => $"<div>• Venda {e.CodigoVenda}: -R$ {e.ValorEstornado:F2} ({e.FormaOriginal}➔{e.FormaEstorno})</div>"))}
+                {string.Join("", c.EstornosIncluidos.Select(e => $"<div>• Venda {e.CodigoVenda}: -R$ {e.ValorEstornado:F2} ({Html(e.FormaOriginal)}➔{Html(e.FormaEstorno)})</div>"))}
             </div>" : "")}
 
             <div style=""margin-top: 25px; text-align: center;"">
                 <div style=""border-top: 1px solid #000; width: 85%; margin: 0 auto; padding-top: 4px; font-size: 10px;"">
-                    {c.OperadorNome}<br />Assinatura do Operador de Caixa
+                    {Html(c.OperadorNome)}<br />Assinatura do Operador de Caixa
                 </div>
             </div>
 
             <div style=""margin-top: 20px; text-align: center; margin-bottom: 15px;"">
                 <div style=""border-top: 1px solid #000; width: 85%; margin: 0 auto; padding-top: 4px; font-size: 10px;"">
-                    {(c.SupervisorNome ?? "Gerente / Administrador")}<br />Visto da Gerência
+                    {Html(c.SupervisorNome ?? "Gerente / Administrador")}<br />Visto da Gerência
                 </div>
             </div>
 

@@ -190,27 +190,30 @@ namespace Vellaza.PDVServer.Services
 
         public List<ProdutoDto> ListarProdutos(string? categoria = null)
         {
-            if (string.IsNullOrWhiteSpace(categoria) || categoria.Equals("todos", StringComparison.OrdinalIgnoreCase))
+            lock (_lock)
             {
-                return _produtos.Where(p => p.DisponivelLoja).ToList();
-            }
+                if (string.IsNullOrWhiteSpace(categoria) || categoria.Equals("todos", StringComparison.OrdinalIgnoreCase))
+                {
+                    return _produtos.Where(p => p.DisponivelLoja).ToList();
+                }
 
-            return _produtos
-                .Where(p => p.DisponivelLoja && p.Categoria.Equals(categoria, StringComparison.OrdinalIgnoreCase))
-                .ToList();
+                return _produtos
+                    .Where(p => p.DisponivelLoja && p.Categoria.Equals(categoria, StringComparison.OrdinalIgnoreCase))
+                    .ToList();
+            }
         }
 
-        public ProdutoDto? ObterPorId(string id) => _produtos.FirstOrDefault(p => p.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+        public ProdutoDto? ObterPorId(string id) { lock (_lock) return _produtos.FirstOrDefault(p => p.Id.Equals(id, StringComparison.OrdinalIgnoreCase)); }
 
-        public List<PizzaSaborDto> ListarSaboresPizza() => _saboresPizza;
+        public List<PizzaSaborDto> ListarSaboresPizza() { lock (_lock) return _saboresPizza.ToList(); }
 
-        public List<PizzaBordaDto> ListarBordasPizza() => _bordasPizza;
+        public List<PizzaBordaDto> ListarBordasPizza() { lock (_lock) return _bordasPizza.ToList(); }
 
         public OpcoesCustomizacaoDto ObterOpcoesCustomizacao()
         {
             return new OpcoesCustomizacaoDto(
-                _saboresPizza.ToList(),
-                _bordasPizza.ToList(),
+                ListarSaboresPizza(),
+                ListarBordasPizza(),
                 new List<string> { "Ao Ponto", "Mal Passada", "Ao Ponto Mais", "Bem Passada" },
                 new List<string> { "Arroz Branco + Batatas Fritas", "Legumes Grelhados no Azeite", "Salada Caesar com Parmesão", "Purê de Batatas Aveludado" },
                 new List<OpcaoItemSimplesDto>
@@ -243,7 +246,7 @@ namespace Vellaza.PDVServer.Services
 
         public decimal CalcularPrecoPizza(List<string> saborIds, string? bordaId, string regraPizza = "maior_valor")
         {
-            var saboresSelecionados = _saboresPizza.Where(s => saborIds.Contains(s.Id)).ToList();
+            var saboresSelecionados = ListarSaboresPizza().Where(s => saborIds.Contains(s.Id)).ToList();
             if (saboresSelecionados.Count == 0)
                 return 50.0m;
 
@@ -267,7 +270,7 @@ namespace Vellaza.PDVServer.Services
             decimal precoBorda = 0m;
             if (!string.IsNullOrWhiteSpace(bordaId))
             {
-                var borda = _bordasPizza.FirstOrDefault(b => b.Id.Equals(bordaId, StringComparison.OrdinalIgnoreCase));
+                var borda = ListarBordasPizza().FirstOrDefault(b => b.Id.Equals(bordaId, StringComparison.OrdinalIgnoreCase));
                 if (borda != null)
                     precoBorda = borda.Preco;
             }
@@ -453,7 +456,7 @@ namespace Vellaza.PDVServer.Services
                         }
                     }
                 }
-                catch { }
+                catch { throw; }
             }
         }
 
@@ -474,7 +477,7 @@ namespace Vellaza.PDVServer.Services
                     var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true });
                     AtomicFileWriter.WriteAllTextAtomic(_storagePath, json);
                 }
-                catch { }
+                catch { throw; }
             }
         }
     }

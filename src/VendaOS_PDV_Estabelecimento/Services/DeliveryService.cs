@@ -47,7 +47,7 @@ namespace Vellaza.PDVServer.Services
                         _entregadores = JsonSerializer.Deserialize<List<EntregadorDto>>(jsonCourier) ?? new List<EntregadorDto>();
                     }
                 }
-                catch { _entregadores = new List<EntregadorDto>(); }
+                catch { throw; }
 
                 if (_entregadores.Count == 0)
                 {
@@ -68,7 +68,7 @@ namespace Vellaza.PDVServer.Services
                         _pedidos = JsonSerializer.Deserialize<List<PedidoDeliveryDto>>(jsonOrders) ?? new List<PedidoDeliveryDto>();
                     }
                 }
-                catch { _pedidos = new List<PedidoDeliveryDto>(); }
+                catch { throw; }
 
                 // Seeds de pedidos de exemplo caso esteja vazio
                 if (_pedidos.Count == 0)
@@ -159,6 +159,7 @@ namespace Vellaza.PDVServer.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[DeliveryService] Erro ao salvar pedidos: {ex.Message}");
+                throw;
             }
         }
 
@@ -172,6 +173,7 @@ namespace Vellaza.PDVServer.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[DeliveryService] Erro ao salvar entregadores: {ex.Message}");
+                throw;
             }
         }
 
@@ -331,8 +333,8 @@ namespace Vellaza.PDVServer.Services
                 else if (statusNovo == "ENTREGUE")
                 {
                     if (string.IsNullOrEmpty(entregue)) entregue = agora;
-                    // Libera o entregador
-                    if (!string.IsNullOrEmpty(entregadorId))
+                    // Libera o entregador (uma vez só: o pedido já entregue não conta de novo)
+                    if (ped.Status != "ENTREGUE" && !string.IsNullOrEmpty(entregadorId))
                     {
                         var entr = _entregadores.FirstOrDefault(e => e.Id == entregadorId);
                         if (entr != null)

@@ -63,6 +63,10 @@ public static class NfeXmlBuilder
             {
                 erros.Add("CNPJ do Destinatário inválido: " + destinatario?.Documento);
             }
+            else if (docDest.Length != 11 && docDest.Length != 14)
+            {
+                erros.Add("CPF/CNPJ do Destinatário deve ter 11 ou 14 dígitos: " + destinatario?.Documento);
+            }
         }
 
         decimal vProdTotal = 0;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -6,6 +7,7 @@ namespace Vellaza.PDVServer.Fiscal;
 /// <summary>
 /// Gerador de QR Code para NFC-e.
 /// Gera URL no formato: [urlBase]?p=[chNFe]|2|[tpAmb]|[idCsc]|[Hash]
+/// ou, em contingência offline: [urlBase]?p=[chNFe]|2|[tpAmb]|[diaEmi]|[vNF]|[digVal]|[idCsc]|[Hash]
 /// </summary>
 public static class QrCodeGenerator
 {
@@ -17,10 +19,10 @@ public static class QrCodeGenerator
     /// <param name="ambiente">1=Produção, 2=Homologação</param>
     /// <param name="idCsc">Identificador do CSC (ex: "1")</param>
     /// <param name="csc">Código de Segurança do Contribuinte</param>
-    /// <param name="contingencia">Indicador de contingência (não utilizado na URL)</param>
-    /// <param name="totalNf">Valor total da NF-e (não utilizado na URL)</param>
-    /// <param name="digestValue">DigestValue da assinatura (não utilizado na URL)</param>
-    /// <param name="dhEmi">Data/hora de emissão (não utilizada na URL)</param>
+    /// <param name="contingencia">Indicador de contingência offline (formato com dia, valor e digest)</param>
+    /// <param name="totalNf">Valor total da NF-e (vNF; usado em contingência)</param>
+    /// <param name="digestValue">DigestValue da assinatura (usado em contingência, em hexadecimal)</param>
+    /// <param name="dhEmi">Data/hora de emissão (o dia é usado em contingência)</param>
     /// <returns>URL completa do QR Code</returns>
     public static string GerarUrlQrCodeNfce(
         string chaveAcesso,
@@ -40,7 +42,9 @@ public static class QrCodeGenerator
         int idCscNum = int.TryParse(idCsc, out var idc) ? idc : 1;
 
         // 3. Monta a string para o hash (conteúdo do QR-code sem o hash)
-        var qrCodeContentSemHash = $"{chaveAcesso}|2|{ambiente}|{idCscNum}"; // versao 2.0 da URL + ambiente + idCsc
+        var qrCodeContentSemHash = contingencia // versao 2.0 da URL + ambiente (+ dia, valor e digest offline) + idCsc
+            ? $"{chaveAcesso}|2|{ambiente}|{dhEmi?.Substring(8, 2)}|{totalNf.ToString("F2", CultureInfo.InvariantCulture)}|{Convert.ToHexStringLower(Encoding.UTF8.GetBytes(digestValue ?? ""))}|{idCscNum}"
+            : $"{chaveAcesso}|2|{ambiente}|{idCscNum}";
 
         // 4. Concatena com o CSC e calcula SHA-1
         var conteudoParaHash = qrCodeContentSemHash + csc;

@@ -275,7 +275,7 @@ namespace Vellaza.PDVServer.Services
                     return (false, null, "Mesa não encontrada.");
                 }
 
-                if (mesa.Status == "OCUPADA" && mesa.ComandaAtiva != null)
+                if (mesa.ComandaAtiva != null)
                 {
                     return (false, null, $"A {mesa.Nome} já possui uma comanda aberta (#{mesa.ComandaAtiva.ComandaId}).");
                 }
@@ -292,9 +292,19 @@ namespace Vellaza.PDVServer.Services
                     {
                         return (false, null, $"A pulseira #{pulseiraLimpa} já está vinculada à {mesaComPulseira.Nome} (#{mesaComPulseira.ComandaAtiva?.ComandaId}).");
                     }
+
+                    // Comandas avulsas e da balança não ficam em mesa: a pulseira também é procurada nas comandas abertas
+                    var comandaComPulseira = _historicoComandas.FirstOrDefault(c =>
+                        c.Status is not ("LIQUIDADA" or "CANCELADA") && !string.IsNullOrWhiteSpace(c.Pulseira) &&
+                        c.Pulseira.Equals(pulseiraLimpa, StringComparison.OrdinalIgnoreCase));
+
+                    if (comandaComPulseira != null)
+                    {
+                        return (false, null, $"A pulseira #{pulseiraLimpa} já está em uso na comanda #{comandaComPulseira.ComandaId}.");
+                    }
                 }
 
-                var comandaId = $"CMD-{mesa.Id}-{DateTime.Now:HHmmss}";
+                var comandaId = $"CMD-{mesa.Id}-{DateTime.Now:yyyyMMdd-HHmmss}";
                 var abertaEm = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 
                 var descPulseira = pulseiraLimpa != null ? $" (Pulseira vinculada: #{pulseiraLimpa})" : "";
@@ -359,7 +369,7 @@ namespace Vellaza.PDVServer.Services
                 if (!string.IsNullOrWhiteSpace(pulseiraLimpa))
                 {
                     var comandaComPulseira = _historicoComandas.FirstOrDefault(c =>
-                        c.Status == "ABERTA" && !string.IsNullOrWhiteSpace(c.Pulseira) &&
+                        c.Status is not ("LIQUIDADA" or "CANCELADA") && !string.IsNullOrWhiteSpace(c.Pulseira) &&
                         c.Pulseira.Equals(pulseiraLimpa, StringComparison.OrdinalIgnoreCase));
 
                     if (comandaComPulseira != null)
@@ -1125,7 +1135,9 @@ namespace Vellaza.PDVServer.Services
                     if (mesa != null && mesa.ComandaAtiva?.ComandaId == comandaId)
                     {
                         var idx = _mesas.IndexOf(mesa);
-                        _mesas[idx] = mesa with { ComandaAtiva = comandaAtualizada };
+                        _mesas[idx] = novoStatus == "LIQUIDADA"
+                            ? mesa with { Status = "LIVRE", ComandaAtiva = null, ChamandoGarcom = false, AtendidoPor = null, AtendidoEm = null }
+                            : mesa with { ComandaAtiva = comandaAtualizada };
                     }
                 }
 
@@ -1245,7 +1257,8 @@ namespace Vellaza.PDVServer.Services
             }
             catch
             {
-                // ignore parse exceptions and start clean
+                // Arquivo ilegível não é tratado como vazio: o próximo salvamento apagaria mesas e histórico
+                throw;
             }
         }
 
@@ -1265,7 +1278,8 @@ namespace Vellaza.PDVServer.Services
             }
             catch
             {
-                // ignore write exceptions
+                // Falha de gravação chega ao chamador: a operação não foi salva
+                throw;
             }
         }
     }

@@ -9,6 +9,8 @@ public class OrderSaleService
     private readonly List<VendaFinalizadaDto> _salesHistory = new();
     private readonly List<EstornoRegistroDto> _refundAuditHistory = new();
     private readonly object _lock = new();
+    private readonly HashSet<string> _comandasEmFechamento = new();
+    private int _ultimoCodigoVenda;
     private readonly StoreConfigVault _vault;
     private readonly FiscalEmissionService _fiscalService;
     private readonly StockIntegrationService _stockService;
@@ -42,7 +44,9 @@ public class OrderSaleService
         var config = _vault.CarregarConfiguracao();
         var dataHora = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var id = $"VND-{DateTime.Now:yyyyMMddHHmmss}-{Random.Shared.Next(100, 999)}";
-        var codigoVenda = $"B{_salesHistory.Count + 101:D3}";
+        int numeroVenda;
+        lock (_lock) numeroVenda = _ultimoCodigoVenda = Math.Max(_ultimoCodigoVenda, _salesHistory.Count + 100) + 1; // reservado: vendas simultâneas não repetem o código
+        var codigoVenda = $"B{numeroVenda:D3}";
 
         var forma = req.FormaPagamento ?? (req.Cortesia ? "CORTESIA" : "DINHEIRO");
         if (req.Pagamentos != null && req.Pagamentos.Count > 1) forma = "MÚLTIPLO";
@@ -231,41 +235,55 @@ public class OrderSaleService
             OperadorPerfil: req.OperadorPerfil
         );
 
-        var emitirFiscal = req.EmitirNfce ?? false;
-        var resultadoFiscal = await _fiscalService.EmitirNfceAsync(venda, emitirFiscal);
-
-        var vendaFinal = venda with
-        {
-            FiscalEmitido = resultadoFiscal.Sucesso && !string.IsNullOrEmpty(resultadoFiscal.ChaveAcesso),
-            FiscalChaveAcesso = string.IsNullOrEmpty(resultadoFiscal.ChaveAcesso) ? null : resultadoFiscal.ChaveAcesso,
-            FiscalProtocolo = resultadoFiscal.Protocolo,
-            FiscalStatus = resultadoFiscal.Status,
-            FiscalQrCode = resultadoFiscal.QrCodeUrl
-        };
-
-        var pagRegs = req.Pagamentos != null && req.Pagamentos.Count > 0 
-            ? req.Pagamentos 
-            : new List<PagamentoRegistroDto> 
-            { 
-                new PagamentoRegistroDto(
-                    forma.ToUpper(),
-                    valorRecebido,
-                    agora,
-                    req.PagoPor ?? cmd.ClienteNome,
-                    req.MotivoCortesia
-                ) 
-            };
-
-        _tableService.FinalizarComanda(cmd.ComandaId, pagRegs, vendaFinal.FiscalChaveAcesso, vendaFinal.FiscalProtocolo, resultadoFiscal.Status == "CONTINGENCIA", vendaFinal.Id);
-        _stockService.RegistrarVendaFinalizada(vendaFinal);
-
+        // Um fechamento por comanda: um segundo pedido simultâneo para aqui (comanda em fechamento ou já fechada)
         lock (_lock)
         {
-            _salesHistory.Insert(0, vendaFinal);
-            PersistirVendas();
+            if (_tableService.ObterComandaPorId(comandaId)?.Status is "LIQUIDADA" or "CANCELADA" || !_comandasEmFechamento.Add(cmd.ComandaId))
+                return (false, null, $"A comanda #{comandaId} já está sendo fechada ou já foi fechada.");
         }
 
-        return (true, vendaFinal, null);
+        try
+        {
+            var emitirFiscal = req.EmitirNfce ?? false;
+            var resultadoFiscal = await _fiscalService.EmitirNfceAsync(venda, emitirFiscal);
+
+            var vendaFinal = venda with
+            {
+                FiscalEmitido = resultadoFiscal.Sucesso && !string.IsNullOrEmpty(resultadoFiscal.ChaveAcesso),
+                FiscalChaveAcesso = string.IsNullOrEmpty(resultadoFiscal.ChaveAcesso) ? null : resultadoFiscal.ChaveAcesso,
+                FiscalProtocolo = resultadoFiscal.Protocolo,
+                FiscalStatus = resultadoFiscal.Status,
+                FiscalQrCode = resultadoFiscal.QrCodeUrl
+            };
+
+            var pagRegs = req.Pagamentos != null && req.Pagamentos.Count > 0 
+                ? req.Pagamentos 
+                : new List<PagamentoRegistroDto> 
+                { 
+                    new PagamentoRegistroDto(
+                        forma.ToUpper(),
+                        valorRecebido,
+                        agora,
+                        req.PagoPor ?? cmd.ClienteNome,
+                        req.MotivoCortesia
+                    ) 
+                };
+
+            _tableService.FinalizarComanda(cmd.ComandaId, pagRegs, vendaFinal.FiscalChaveAcesso, vendaFinal.FiscalProtocolo, resultadoFiscal.Status == "CONTINGENCIA", vendaFinal.Id);
+            _stockService.RegistrarVendaFinalizada(vendaFinal);
+
+            lock (_lock)
+            {
+                _salesHistory.Insert(0, vendaFinal);
+                PersistirVendas();
+            }
+
+            return (true, vendaFinal, null);
+        }
+        finally
+        {
+            lock (_lock) _comandasEmFechamento.Remove(cmd.ComandaId);
+        }
     }
 
     public List<VendaFinalizadaDto> ListarVendas(int limite = 50)
@@ -300,7 +318,7 @@ public class OrderSaleService
             return _salesHistory.FirstOrDefault(v => v.Id.Equals(id, StringComparison.OrdinalIgnoreCase) || 
                                                       v.CodigoVenda.Equals(id, StringComparison.OrdinalIgnoreCase) || 
                                                       (cmd != null && !string.IsNullOrEmpty(cmd.VendaId) && v.Id.Equals(cmd.VendaId, StringComparison.OrdinalIgnoreCase)) ||
-                                                      (!string.IsNullOrEmpty(v.Identificador) && (v.Identificador.Contains("#" + id, StringComparison.OrdinalIgnoreCase) || v.Identificador.Contains(id, StringComparison.OrdinalIgnoreCase))));
+                                                      (!string.IsNullOrEmpty(v.Identificador) && v.Identificador.EndsWith("#" + id, StringComparison.OrdinalIgnoreCase)));
         }
     }
 
@@ -416,7 +434,7 @@ public class OrderSaleService
                 }
             }
         }
-        catch { }
+        catch { throw; }
     }
 
     private void PersistirVendas()
@@ -426,7 +444,7 @@ public class OrderSaleService
             var json = JsonSerializer.Serialize(_salesHistory, new JsonSerializerOptions { WriteIndented = true });
             AtomicFileWriter.WriteAllTextAtomic(_salesFilePath, json);
         }
-        catch { }
+        catch { throw; }
     }
 
     private void CarregarEstornos()
@@ -447,7 +465,7 @@ public class OrderSaleService
                 }
             }
         }
-        catch { }
+        catch { throw; }
     }
 
     private void PersistirEstornos()
@@ -457,7 +475,7 @@ public class OrderSaleService
             var json = JsonSerializer.Serialize(_refundAuditHistory, new JsonSerializerOptions { WriteIndented = true });
             AtomicFileWriter.WriteAllTextAtomic(_refundAuditFilePath, json);
         }
-        catch { }
+        catch { throw; }
     }
 
     public List<EstornoRegistroDto> ListarEstornos(int limite = 100)
@@ -484,7 +502,7 @@ public class OrderSaleService
             var venda = _salesHistory.FirstOrDefault(v => v.Id.Equals(vendaId, StringComparison.OrdinalIgnoreCase) || 
                                                           v.CodigoVenda.Equals(vendaId, StringComparison.OrdinalIgnoreCase) || 
                                                           (cmd != null && !string.IsNullOrEmpty(cmd.VendaId) && v.Id.Equals(cmd.VendaId, StringComparison.OrdinalIgnoreCase)) ||
-                                                          (!string.IsNullOrEmpty(v.Identificador) && (v.Identificador.Contains("#" + vendaId, StringComparison.OrdinalIgnoreCase) || v.Identificador.Contains(vendaId, StringComparison.OrdinalIgnoreCase))));
+                                                          (!string.IsNullOrEmpty(v.Identificador) && v.Identificador.EndsWith("#" + vendaId, StringComparison.OrdinalIgnoreCase)));
             if (venda == null)
                 return (false, null, null, "Venda ou Comanda #" + vendaId + " não encontrada no histórico.");
 

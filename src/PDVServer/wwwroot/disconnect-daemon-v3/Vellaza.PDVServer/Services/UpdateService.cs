@@ -137,6 +137,9 @@ public class UpdateService
         if (string.IsNullOrWhiteSpace(downloadUrl))
             return (false, "URL de download não fornecida nem encontrada na checagem de atualizações.");
 
+        if (string.IsNullOrWhiteSpace(sha256Esperado ?? checagem.Sha256))
+            return (false, "SHA-256 do pacote não informado: a integridade da atualização não pode ser validada.");
+
         _emExecucao = true;
         _etapaAtual = "BAIXANDO";
         _progressoPercent = 10;
