@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Vellaza.PDVServer;
 
-// ─── Sprint 6A: Pizza tamanho ───────────────────────────────────────────────
+// ─── Pizza tamanho ──────────────────────────────────────────────────────────
 public record PizzaCalcRequest(
     List<string> SaborIds,
     string BordaId,

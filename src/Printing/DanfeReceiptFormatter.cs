@@ -13,10 +13,10 @@ public static class DanfeReceiptFormatter
         var isContingencia = venda.FiscalStatus == "CONTINGENCIA";
         var aproxTotalTax = Math.Round(venda.TotalLiquido * 0.18m, 2);
 
-        // ─── 1. Cabeçalho da Loja (S-02.3) ───
+        // ─── 1. Cabeçalho da Loja ───
         sb.Append("<div style=\"font-family: 'Courier New', Courier, monospace; font-size: 11px; line-height: 1.3; color: #000; width: 100%; max-width: 300px; margin: 0 auto; text-align: left;\">");
         
-        // Logo da Loja (S-02.4)
+        // Logo da Loja
         sb.Append("<div style=\"text-align: center; margin-bottom: 6px;\">");
         sb.Append("<img src=\"/api/v1/config/logo\" alt=\"Logo da Empresa\" style=\"max-height: 54px; max-width: 150px; object-fit: contain; margin: 0 auto 4px auto; display: block;\" onerror=\"this.style.display='none';\" />");
         sb.Append($"<div style=\"font-weight: bold; font-size: 14px;\">{Html(config.NomeFantasia)}</div>");
@@ -40,7 +40,7 @@ public static class DanfeReceiptFormatter
 
         sb.Append("<div style=\"border-top: 1px dashed #000; margin: 6px 0;\"></div>");
 
-        // ─── 2. Itens Comprados (S-02.12/13) ───
+        // ─── 2. Itens Comprados ───
         sb.Append("<div style=\"display: flex; justify-content: space-between; font-weight: bold; font-size: 9px; margin-bottom: 4px;\">");
         sb.Append("<span># CÓDIGO | DESCRIÇÃO | QTD x UNIT</span>");
         sb.Append("<span>TOTAL</span>");
@@ -68,7 +68,7 @@ public static class DanfeReceiptFormatter
 
         sb.Append("<div style=\"border-top: 1px dashed #000; margin: 6px 0;\"></div>");
 
-        // ─── 3. Totais (S-02.15) ───
+        // ─── 3. Totais ───
         sb.Append("<div style=\"display: flex; justify-content: space-between;\">");
         sb.Append($"<span>Qtd. Total de Itens:</span><span>{venda.Itens.Count}</span>");
         sb.Append("</div>");
@@ -103,7 +103,7 @@ public static class DanfeReceiptFormatter
             sb.Append("</div>");
         }
 
-        // Justificativa de Cortesia (S-02.16)
+        // Justificativa de Cortesia
         if (venda.Cortesia)
         {
             sb.Append("<div style=\"border: 1px dashed #000; padding: 4px; margin: 6px 0; text-align: center; font-weight: bold; font-size: 10px;\">");
@@ -117,10 +117,10 @@ public static class DanfeReceiptFormatter
 
         sb.Append("<div style=\"border-top: 1px dashed #000; margin: 6px 0;\"></div>");
 
-        // ─── 4. Tributos Aproximados (S-02.17) ───
+        // ─── 4. Tributos Aproximados ───
         sb.Append($"<div style=\"font-size: 8px; text-align: center; color: #333;\">Tributos Incidentes Totais (Lei Fed. 12.741/2012): R$ {aproxTotalTax:F2} (18.00%)</div>");
 
-        // ─── 5. Chave de Acesso & Consultas (S-02.18/19) ───
+        // ─── 5. Chave de Acesso & Consultas ───
         if (!string.IsNullOrEmpty(venda.FiscalChaveAcesso))
         {
             var chave = FormatarChaveAcesso(venda.FiscalChaveAcesso);
@@ -144,7 +144,7 @@ public static class DanfeReceiptFormatter
             }
         }
 
-        // ─── 6. Rodapé do Cliente & Operador (S-02.20/21) ───
+        // ─── 6. Rodapé do Cliente & Operador ───
         sb.Append("<div style=\"border-top: 1px dashed #000; margin: 6px 0;\"></div>");
         sb.Append($"<div style=\"font-size: 8px; text-align: center;\">CONSUMIDOR: {(string.IsNullOrEmpty(venda.ClienteDocumento) ? "NÃO IDENTIFICADO" : Html(venda.ClienteNome) + " (CPF/CNPJ: " + Html(venda.ClienteDocumento) + ")")}</div>");
         if (!string.IsNullOrEmpty(venda.OperadorNome))
@@ -157,7 +157,7 @@ public static class DanfeReceiptFormatter
         return sb.ToString();
     }
 
-    // ─── Comprovante de Estorno / Devolução de Venda (S-02.22) ───
+    // ─── Comprovante de Estorno / Devolução de Venda ───
     public static string FormatarComprovanteEstornoHtml(EstornoRegistroDto estorno, VendaFinalizadaDto? venda, StoreConfigDto config)
     {
         var sb = new StringBuilder();
