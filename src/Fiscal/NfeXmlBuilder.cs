@@ -11,7 +11,7 @@ namespace Vellaza.PDVServer.Fiscal;
 /// </summary>
 public static class NfeXmlBuilder
 {
-    public static (bool Sucesso, string XmlNFe, string ChaveAcesso, string ExtraNfeId, List<string> Erros) GerarXmlNfe(
+    public static (bool Sucesso, string XmlNFe, string ChaveAcesso, string IdNfe, List<string> Erros) GerarXmlNfe(
         StoreConfigDto emitente,
         NfeDestinatarioInfo? destinatario,
         List<ItemPedidoDto> itens,

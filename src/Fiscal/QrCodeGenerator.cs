@@ -48,8 +48,7 @@ public static class QrCodeGenerator
 
         // 4. Concatena com o CSC e calcula SHA-1
         var conteudoParaHash = qrCodeContentSemHash + csc;
-        var hashBytes = GerarHashSha1Hex(conteudoParaHash);
-        var hashHex = hashBytes.ToUpper();
+        var hashHex = GerarHashSha1Hex(conteudoParaHash);
 
         // 5. Monta a URL final: baseUrl + "?p=" + qrCodeContent + "|" + hash
         return $"{baseUrl}?p={qrCodeContentSemHash}|{hashHex}";

@@ -83,7 +83,7 @@ namespace Vellaza.PDVServer.Services;
             long proximoNumero = ObterProximoNumeroNfce(config.SerieNfce);
 
             // 1. Construção do XML Bruto de NFC-e (Layout 4.00)
-            var (successXml, nfeXmlBruto, chaveAcesso, idNfe, avisos) =
+            var (successXml, nfeXmlBruto, chaveAcesso, idNfe, erros) =
                 NfeXmlBuilder.GerarXmlNfe(
                     config, dest, venda.Itens, venda.FormaPagamento, 65,
                     config.Ambiente, config.SerieNfce, proximoNumero, isContingencia, null, venda.Pagamentos
@@ -93,7 +93,7 @@ namespace Vellaza.PDVServer.Services;
             {
                 sw.Stop();
                 return new NfeEmissaoResultado(
-                    false, "REJEITADA", "999", string.Join("; ", avisos),
+                    false, "REJEITADA", "999", string.Join("; ", erros),
                     chaveAcesso, null, null, null, null, sw.Elapsed.TotalMilliseconds
                 );
             }
