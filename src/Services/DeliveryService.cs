@@ -222,9 +222,9 @@ namespace Vellaza.PDVServer.Services
             lock (_lockObj)
             {
                 var agora = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                var codigo = $"DEL-{DateTime.Now:yyyyMMddHHmmss}-{Random.Shared.Next(100, 999)}";
-                var maxId = _pedidos.Count + 101;
-                var codigoCurto = $"D{maxId:D3}";
+                var id = $"DEL-{DateTime.Now:yyyyMMddHHmmss}-{Random.Shared.Next(100, 999)}";
+                var numeroPedido = _pedidos.Count + 101;
+                var codigoCurto = $"D{numeroPedido:D3}";
 
                 // Processar itens e assinaturas de ID
                 var itensRefinados = req.Itens.Select(x =>
@@ -256,8 +256,8 @@ namespace Vellaza.PDVServer.Services
                     if (entr != null) assignedName = entr.Nome;
                 }
 
-                var nuevo = new PedidoDeliveryDto(
-                    Id: codigo,
+                var novo = new PedidoDeliveryDto(
+                    Id: id,
                     Codigo: codigoCurto,
                     ClienteNome: req.ClienteNome,
                     ClienteTelefone: req.ClienteTelefone,
@@ -286,9 +286,9 @@ namespace Vellaza.PDVServer.Services
                     OperadorNome: req.OperadorNome
                 );
 
-                _pedidos.Add(nuevo);
+                _pedidos.Add(novo);
                 SalvarPedidosArquivo();
-                return nuevo;
+                return novo;
             }
         }
 
@@ -426,7 +426,7 @@ namespace Vellaza.PDVServer.Services
                 }
 
                 var novoId = "courier-" + Guid.NewGuid().ToString("N").Substring(0, 6);
-                var novoEntre = new EntregadorDto(
+                var novoEntregador = new EntregadorDto(
                     Id: novoId,
                     Nome: req.Nome,
                     Telefone: req.Telefone,
@@ -440,9 +440,9 @@ namespace Vellaza.PDVServer.Services
                     EntregasHoje: 0,
                     Ativo: true
                 );
-                _entregadores.Add(novoEntre);
+                _entregadores.Add(novoEntregador);
                 SalvarEntregadoresArquivo();
-                return novoEntre;
+                return novoEntregador;
             }
         }
 

@@ -158,10 +158,10 @@ namespace Vellaza.PDVServer.Services
 
             // 4. Cálculos de Taxas e Identificação
             var taxaEntrega = CalcularTaxaEntregaBairro(req.Bairro);
-            var observacoesStr = $"Delivery Online #{req.NomeCliente} ({req.Bairro})";
+            var identificador = $"Delivery Online #{req.NomeCliente} ({req.Bairro})";
 
             var vendaReq = new CriarVendaBalcaoRequest(
-                observacoesStr,
+                identificador,
                 itensCalculados,
                 isPagamentoOnline ? "PIX" : req.FormaPagamento,
                 null,

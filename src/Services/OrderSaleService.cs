@@ -154,9 +154,9 @@ public class OrderSaleService
         var config = _vault.CarregarConfiguracao();
         var agora = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         
-        var numMesa = cmd.ComandaId.Split('-').Last();
-        var id = $"VND-CMD-{numMesa}-{DateTime.Now:yyyyMMddHHmmss}";
-        var codigoVenda = "C-" + numMesa;
+        var sufixoComanda = cmd.ComandaId.Split('-').Last();
+        var id = $"VND-CMD-{sufixoComanda}-{DateTime.Now:yyyyMMddHHmmss}";
+        var codigoVenda = "C-" + sufixoComanda;
 
         var forma = req.FormaPagamento ?? (req.Cortesia ? "CORTESIA" : "DINHEIRO");
         if (req.Pagamentos != null && req.Pagamentos.Count > 1) forma = "MÚLTIPLO";
@@ -191,7 +191,7 @@ public class OrderSaleService
         if (temPix && totalLiquido > 0)
         {
             var valorPix = req.Pagamentos == null || !req.Pagamentos.Any(p => string.Equals(p.Forma, "PIX", StringComparison.OrdinalIgnoreCase)) ? totalLiquido : req.Pagamentos.Where(p => string.Equals(p.Forma, "PIX", StringComparison.OrdinalIgnoreCase)).Sum(p => p.Valor);
-            txid = $"PDV{numMesa}{DateTime.Now:HHmmss}";
+            txid = $"PDV{sufixoComanda}{DateTime.Now:HHmmss}";
             pixCopiaECola = PixService.GerarPixCopiaECola(config.ChavePixPadrao, config.NomeRecebedorPix, config.Cidade, valorPix, txid);
         }
 
@@ -336,9 +336,9 @@ public class OrderSaleService
         if (venda == null)
         {
             var agora = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var numMesa = cmd.ComandaId.Split('-').Last();
-            var id = $"VND-CMD-{numMesa}-{DateTime.Now:yyyyMMddHHmmss}";
-            var codigoVenda = "C-" + numMesa;
+            var sufixoComanda = cmd.ComandaId.Split('-').Last();
+            var id = $"VND-CMD-{sufixoComanda}-{DateTime.Now:yyyyMMddHHmmss}";
+            var codigoVenda = "C-" + sufixoComanda;
 
             var totalBruto = cmd.Itens.Sum(it => it.PrecoTotal);
             var totalLiquido = cmd.Valores.TotalAPagar > 0 ? cmd.Valores.TotalAPagar : totalBruto;
