@@ -88,12 +88,12 @@ public class CashClosingService
             foreach (var e in estornosDoTurno)
             {
                 totalEstornado += e.ValorEstornado;
-                var fPrincipal = e.FormaEstorno.ToUpper();
+                var formaEstorno = e.FormaEstorno.ToUpper();
 
                 // Subtrai o valor devolvido pela maquininha de cartão, pela chave PIX ou da gaveta de dinheiro
-                if (fPrincipal.Contains("PIX")) sistemaPix = Math.Max(0, sistemaPix - e.ValorEstornado);
-                else if (fPrincipal.Contains("DINHEIRO")) sistemaDinheiro = Math.Max(0, sistemaDinheiro - e.ValorEstornado);
-                else if (fPrincipal.Contains("CREDITO") || fPrincipal.Contains("DEBITO") || fPrincipal.Contains("CARTAO")) sistemaCartoes = Math.Max(0, sistemaCartoes - e.ValorEstornado);
+                if (formaEstorno.Contains("PIX")) sistemaPix = Math.Max(0, sistemaPix - e.ValorEstornado);
+                else if (formaEstorno.Contains("DINHEIRO")) sistemaDinheiro = Math.Max(0, sistemaDinheiro - e.ValorEstornado);
+                else if (formaEstorno.Contains("CREDITO") || formaEstorno.Contains("DEBITO") || formaEstorno.Contains("CARTAO")) sistemaCartoes = Math.Max(0, sistemaCartoes - e.ValorEstornado);
                 else sistemaOutros = Math.Max(0, sistemaOutros - e.ValorEstornado);
             }
 

@@ -82,7 +82,7 @@ namespace Vellaza.PDVServer.Services
 
             var pgtos = new Dictionary<string, (int qtd, decimal total)>(StringComparer.OrdinalIgnoreCase);
             var canais = new Dictionary<string, (int pedidos, decimal total)>(StringComparer.OrdinalIgnoreCase);
-            var vendasPorDia = new SortedDictionary<string, (int total, decimal valor)>();
+            var vendasPorDia = new SortedDictionary<string, (int qtd, decimal valor)>();
 
             foreach (var v in vendas)
             {
@@ -139,7 +139,7 @@ namespace Vellaza.PDVServer.Services
                 {
                     var diaStr = dt.ToString("yyyy-MM-dd");
                     if (!vendasPorDia.ContainsKey(diaStr)) vendasPorDia[diaStr] = (0, 0m);
-                    vendasPorDia[diaStr] = (vendasPorDia[diaStr].total + 1, vendasPorDia[diaStr].valor + liquidaEfetivo);
+                    vendasPorDia[diaStr] = (vendasPorDia[diaStr].qtd + 1, vendasPorDia[diaStr].valor + liquidaEfetivo);
                 }
             }
 
@@ -169,7 +169,7 @@ namespace Vellaza.PDVServer.Services
             var listaVendasDia = vendasPorDia.Select(kv =>
             {
                 DateTime.TryParse(kv.Key, out var dt);
-                return new DailySalesPointDto(kv.Key, dt.ToString("dd/MM"), kv.Value.total, Math.Round(kv.Value.valor, 2));
+                return new DailySalesPointDto(kv.Key, dt.ToString("dd/MM"), kv.Value.qtd, Math.Round(kv.Value.valor, 2));
             }).ToList();
 
             return new ReportSummaryDto(
@@ -263,13 +263,13 @@ namespace Vellaza.PDVServer.Services
             decimal totalArrecadado = 0;
             int pedidosCobraram = 0;
             int pedidosIsentaram = 0;
-            var garcons = new Dictionary<string, (int min, decimal tot)>(StringComparer.OrdinalIgnoreCase);
+            var garcons = new Dictionary<string, (int qtd, decimal tot)>(StringComparer.OrdinalIgnoreCase);
             var detalhes = new List<ServiceTaxOrderItemDto>();
 
             foreach (var v in vendasSalaoComanda)
             {
-                bool isent = v.TaxaServico <= 0.009m;
-                if (isent) pedidosIsentaram++;
+                bool isenta = v.TaxaServico <= 0.009m;
+                if (isenta) pedidosIsentaram++;
                 else
                 {
                     pedidosCobraram++;
@@ -278,10 +278,10 @@ namespace Vellaza.PDVServer.Services
 
                 string atendente = string.IsNullOrWhiteSpace(v.OperadorNome) ? "Atendente Geral" : v.OperadorNome.Trim();
                 if (!garcons.ContainsKey(atendente)) garcons[atendente] = (0, 0m);
-                garcons[atendente] = (garcons[atendente].min + 1, garcons[atendente].tot + v.TaxaServico);
+                garcons[atendente] = (garcons[atendente].qtd + 1, garcons[atendente].tot + v.TaxaServico);
 
                 detalhes.Add(new ServiceTaxOrderItemDto(
-                    v.Identificador ?? v.CodigoVenda, v.ClienteNome, atendente, v.DataHora, v.Subtotal, v.TaxaServico, isent, v.TotalLiquido
+                    v.Identificador ?? v.CodigoVenda, v.ClienteNome, atendente, v.DataHora, v.Subtotal, v.TaxaServico, isenta, v.TotalLiquido
                 ));
             }
 
@@ -290,7 +290,7 @@ namespace Vellaza.PDVServer.Services
             decimal mediaServico = pedidosCobraram > 0 ? Math.Round(totalArrecadado / pedidosCobraram, 2) : 0m;
 
             var listaGarcons = garcons.Select(kv => new WaiterServiceTaxDto(
-                kv.Key, kv.Value.min, Math.Round(kv.Value.tot, 2), totalArrecadado > 0 ? Math.Round((kv.Value.tot / totalArrecadado) * 100m, 1) : 0m
+                kv.Key, kv.Value.qtd, Math.Round(kv.Value.tot, 2), totalArrecadado > 0 ? Math.Round((kv.Value.tot / totalArrecadado) * 100m, 1) : 0m
             )).OrderByDescending(a => a.ValorServicoGerado).ToList();
 
             return new ServiceTaxReportSummaryDto(
@@ -352,12 +352,12 @@ namespace Vellaza.PDVServer.Services
                 // Try matching product from catalog to enrich category and flags
                 var prodMatch = produtosCat.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.Nome) && p.Nome.Equals(it.nome, StringComparison.OrdinalIgnoreCase));
                 var cat = prodMatch?.Categoria ?? it.cat;
-                var divLoja = prodMatch?.DisponivelLoja ?? true;
-                var divDelivery = prodMatch?.DisponivelDelivery ?? true;
+                var disponivelLoja = prodMatch?.DisponivelLoja ?? true;
+                var disponivelDelivery = prodMatch?.DisponivelDelivery ?? true;
                 var aplicaTaxa = prodMatch?.AplicaTaxaServico ?? true;
                 var prodId = prodMatch?.Id ?? "AVULSO";
 
-                decimal ticketMedio = it.qtd > 0 ? Math.Round(it.fat / it.qtd, 2) : 0;
+                decimal precoMedio = it.qtd > 0 ? Math.Round(it.fat / it.qtd, 2) : 0;
                 decimal participacao = faturamentoGlobal > 0 ? Math.Round((it.fat / faturamentoGlobal) * 100m, 1) : 0;
                 pctAcumulado += participacao;
 
@@ -365,8 +365,8 @@ namespace Vellaza.PDVServer.Services
 
                 listaRanqueada.Add(new ProductSalesItemDto(
                     rank++, prodId, it.nome, cat, Math.Round(it.qtd, 3), it.unidade ?? "UN",
-                    Math.Round(it.fat, 2), ticketMedio, participacao, classif,
-                    divLoja, divDelivery, aplicaTaxa
+                    Math.Round(it.fat, 2), precoMedio, participacao, classif,
+                    disponivelLoja, disponivelDelivery, aplicaTaxa
                 ));
             }
 
