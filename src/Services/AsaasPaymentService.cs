@@ -32,7 +32,7 @@ public class AsaasPaymentService
         // Gerar código Pix real usando o PixService e as variáveis locais salvas (BCB)
         string copiaECola = PixService.GerarPixCopiaECola(config.ChavePixPadrao, config.NomeRecebedorPix, config.Cidade, valor, fakeTxid);
 
-        var response = await Task.FromResult(new AsaasCobrancaResponse(
+        return await Task.FromResult(new AsaasCobrancaResponse(
             true,
             paymentId,
             valor,
@@ -43,8 +43,6 @@ public class AsaasPaymentService
             "PENDING",
             $"Cobrança Pix Asaas gerada com sucesso. Taxa aplicada: {taxa:F2}% (R$ {valorTaxa:F2})."
         ));
-
-        return response;
     }
 
     public (bool IsPaid, string ExternalReference, string Status, string Message) ProcessarWebhook(AsaasWebhookPayload payload)

@@ -647,9 +647,7 @@ namespace Vellaza.PDVServer.Services
                     var item = novosItens[i];
                     var itemId = $"ITM-{comanda.Rodadas.Count + 1}-{i + 1}-{Random.Shared.Next(1000, 9999)}";
                     
-                    decimal custoAdicionais = item.PrecoUnitario;
-                    decimal multi = item.Quantidade;
-                    decimal recalcTotal = Math.Round(custoAdicionais * multi, 2);
+                    decimal recalcTotal = Math.Round(item.PrecoUnitario * item.Quantidade, 2);
 
                     itensProcessados.Add(item with
                     {
