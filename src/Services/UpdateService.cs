@@ -358,8 +358,8 @@ if %ERRORLEVEL% NEQ 0 (
 
 echo [4/4] Reiniciando Vellaza PDV...
 timeout /t 1 /nobreak >nul
-if exist ""%APP_DIR%\Aurion.PDVServer.exe"" (
-    start """" ""%APP_DIR%\Aurion.PDVServer.exe""
+if exist ""%APP_DIR%\Vellaza.PDVServer.exe"" (
+    start """" ""%APP_DIR%\Vellaza.PDVServer.exe""
 ) else (
     if exist ""%APP_DIR%\Iniciar-Vellaza-PDV.bat"" (
         start """" ""%APP_DIR%\Iniciar-Vellaza-PDV.bat""
