@@ -383,7 +383,8 @@ api.MapGet("/usuarios", (HttpRequest http, UserService usuarios) => ExigirAdmin(
 api.MapGet("/usuarios/publico", (UserService usuarios) => usuarios.ListarPublico());
 api.MapGet("/usuarios/{id}", (string id, HttpRequest http, UserService usuarios) =>
     ExigirAdmin(http, usuarios) ?? (usuarios.ObterPorId(id) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado.")));
-api.MapPost("/usuarios", (CriarUsuarioRequest req, HttpRequest http, UserService usuarios) => ExigirAdmin(http, usuarios) ?? Results.Ok(usuarios.CriarUsuario(req)));
+api.MapPost("/usuarios", (CriarUsuarioRequest req, HttpRequest http, UserService usuarios) =>
+    ExigirAdmin(http, usuarios) ?? (usuarios.CriarUsuario(req) is { } u ? Results.Ok(u) : Falha("Login já cadastrado para outro usuário.")));
 api.MapPut("/usuarios/{id}", (string id, AtualizarUsuarioRequest req, HttpRequest http, UserService usuarios) =>
     ExigirAdmin(http, usuarios) ?? (usuarios.AtualizarUsuario(id, req) is { } u ? Results.Ok(u) : Falha("Usuário não encontrado.")));
 api.MapDelete("/usuarios/{id}", (string id, HttpRequest http, UserService usuarios) =>

@@ -192,7 +192,11 @@ public class ServerEndpointVault
             }
 
             await File.WriteAllTextAsync(_endpointFilePath, content, Encoding.UTF8);
-            _cachedConfig = config;
+            _cachedConfig = config = config with
+            {
+                CloudApiUrl = config.CloudApiUrl.TrimEnd('/'),
+                UpdateServerUrl = (string.IsNullOrWhiteSpace(config.UpdateServerUrl) ? config.CloudApiUrl : config.UpdateServerUrl).TrimEnd('/')
+            };
             
             return (true, $"Endpoint atualizado para: {config.CloudApiUrl} (Ambiente: {config.Ambiente})", config);
         }

@@ -128,19 +128,24 @@ public class UpdateService
 
     public async Task<(bool Success, string Message)> BaixarEAplicarAtualizacaoAsync(string? customUrl = null, string? sha256Esperado = null)
     {
-        if (_emExecucao)
+        if (Interlocked.Exchange(ref _emExecucao, true))
             return (false, "Já existe uma rotina de atualização em andamento.");
 
         var checagem = _ultimaChecagem ?? await ChecarAtualizacaoAsync();
         var downloadUrl = customUrl ?? checagem.DownloadUrl;
 
         if (string.IsNullOrWhiteSpace(downloadUrl))
+        {
+            _emExecucao = false;
             return (false, "URL de download não fornecida nem encontrada na checagem de atualizações.");
+        }
 
         if (string.IsNullOrWhiteSpace(sha256Esperado ?? checagem.Sha256))
+        {
+            _emExecucao = false;
             return (false, "SHA-256 do pacote não informado: a integridade da atualização não pode ser validada.");
+        }
 
-        _emExecucao = true;
         _etapaAtual = "BAIXANDO";
         _progressoPercent = 10;
         _mensagemStatus = "Baixando pacote de atualização...";
@@ -218,10 +223,9 @@ public class UpdateService
 
     public async Task<(bool Success, string Message)> AplicarPatchManualAsync(Stream zipStream, string nomeOriginal)
     {
-        if (_emExecucao)
+        if (Interlocked.Exchange(ref _emExecucao, true))
             return (false, "Já existe uma rotina de atualização em andamento.");
 
-        _emExecucao = true;
         _etapaAtual = "SALVANDO_PATCH_MANUAL";
         _progressoPercent = 30;
         _mensagemStatus = "Gravando pacote de patch manual...";

@@ -225,6 +225,7 @@ public class UserService
             catch (Exception ex)
             {
                 Console.WriteLine($"[UserService] Erro ao persistir users.json: {ex.Message}");
+                throw;
             }
         }
     }
@@ -261,8 +262,9 @@ public class UserService
         return _usuarios.TryGetValue(id, out var u) ? u.ToDto() : null;
     }
 
-    public UsuarioDto CriarUsuario(CriarUsuarioRequest req)
+    public UsuarioDto? CriarUsuario(CriarUsuarioRequest req)
     {
+        if (_usuarios.Values.Any(x => x.Login.Equals(req.Login.Trim(), StringComparison.OrdinalIgnoreCase))) return null;
         var salt = Guid.NewGuid().ToString("N");
         var id = $"usr-{Guid.NewGuid().ToString("N")[..8]}";
 
@@ -310,7 +312,7 @@ public class UserService
             novoSenhaHash = HashPinOuSenha(req.NovaSenha.Trim(), u.Salt);
         }
 
-        var perms = req.Permissoes ?? (req.Perfil != u.Perfil ? ObterPermissoesPadraoPorPerfil(req.Perfil) : u.Permissoes);
+        var perms = req.Permissoes ?? (!req.Perfil.Equals(u.Perfil, StringComparison.OrdinalIgnoreCase) ? ObterPermissoesPadraoPorPerfil(req.Perfil) : u.Permissoes);
 
         var atualizado = u with
         {
@@ -423,7 +425,7 @@ public class UserService
         // Atualiza último acesso
         var updatedUser = u with { UltimoAcesso = DateTime.UtcNow.ToString("o") };
         _usuarios[u.Id] = updatedUser;
-        PersistirEmDisco();
+        try { PersistirEmDisco(); } catch { } // Só o último acesso: o login segue mesmo sem gravar
 
         // Gera token de sessão (30 dias de validade)
         var token = $"vellaza_token_{Guid.NewGuid().ToString("N")}_{DateTime.UtcNow.Ticks}";
