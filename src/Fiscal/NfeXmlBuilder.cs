@@ -251,7 +251,7 @@ public static class NfeXmlBuilder
                     writer.WriteElementString("cBenef", item.Fiscal!.CBenef!.Trim().ToUpper());
                 }
 
-                var cfop = item.Cortesia ? "5910" : (item.Fiscal?.Cfop ?? "5102");
+                var cfop = item.Cortesia ? "5910" : LimparDoc(item.Fiscal?.Cfop ?? "5102");
                 writer.WriteElementString("CFOP", cfop);
 
                 var uCom = (item.Unidade ?? "UN").ToUpper();

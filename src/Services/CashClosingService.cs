@@ -247,7 +247,9 @@ public class CashClosingService
                 DateTime.TryParse(req.DataHoraAbertura, out var d) ? d : null);
 
             var dataFechamento = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var idFechamento = $"CX-{DateTime.Now:yyyyMMdd}-{DateTime.Now:HHmmss}";
+            var idBase = $"CX-{DateTime.Now:yyyyMMdd}-{DateTime.Now:HHmmss}";
+            var idFechamento = idBase;
+            for (var n = 2; _closings.Any(c => c.Id == idFechamento); n++) idFechamento = $"{idBase}-{n}";
 
             var fechamento = new FechamentoCaixaDto(
                 idFechamento,

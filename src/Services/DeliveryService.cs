@@ -310,6 +310,14 @@ namespace Vellaza.PDVServer.Services
                 string? entregadorId = req.EntregadorId ?? ped.EntregadorId;
                 string? entregadorName = req.EntregadorNome ?? ped.EntregadorNome;
 
+                // Troca de entregador com o pedido em rota: o anterior fica livre
+                var anterior = ped.Status == "ROTA" && entregadorId != ped.EntregadorId ? _entregadores.FirstOrDefault(e => e.Id == ped.EntregadorId && e.Status == "EM_ROTA") : null;
+                if (anterior != null)
+                {
+                    _entregadores[_entregadores.IndexOf(anterior)] = anterior with { Status = "DISPONIVEL" };
+                    SalvarEntregadoresArquivo();
+                }
+
                 if (statusNovo == "PREPARO" && string.IsNullOrEmpty(enviadoPreparo))
                 {
                     enviadoPreparo = agora;

@@ -292,7 +292,7 @@ namespace Vellaza.PDVServer.Services
                 if (decimal.TryParse(numerico, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal peso))
                 {
                     // Se o dado serial vier em gramas sem ponto decimal explícito, normaliza em quilogramas
-                    if (peso > 100m && !numerico.Contains('.'))
+                    if (!numerico.Contains('.'))
                     {
                         peso = peso / 1000m;
                     }

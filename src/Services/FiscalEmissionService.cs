@@ -148,6 +148,11 @@ namespace Vellaza.PDVServer.Services;
                             xmlAssinado, chaveAcesso, protocolo, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss-03:00")
                         );
                     }
+                    else
+                    {
+                        status = "REJEITADA";
+                        protocolo = sefazResponse.Protocolo;
+                    }
                 }
                 else
                 {
@@ -207,7 +212,7 @@ namespace Vellaza.PDVServer.Services;
 
                 // Pausa assíncrona entre as emissões para garantir rastreabilidade fiscal e estabilidade SEFAZ
                 if (i < vendas.Count - 1)
-                    await Task.Delay(intervaloMs, cancellationToken);
+                    await Task.Delay(intervaloMs, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
 
             return new LoteEmissaoResultado(vendas.Count, autorizados, contingencias, falhas, detalhes);
@@ -275,7 +280,7 @@ namespace Vellaza.PDVServer.Services;
                     falhas++;
 
                 if (i < notas.Count - 1)
-                    await Task.Delay(intervaloMs, cancellationToken);
+                    await Task.Delay(intervaloMs, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
 
             return new LoteCancelamentoResultado(notas.Count, cancelados, falhas, detalhes);

@@ -134,6 +134,11 @@ namespace Vellaza.PDVServer.Services
                 return (false, null, null, "A loja está operando em modo de conferência offline no momento. Pagamentos online instantâneos foram desativados preventivamente para sua segurança. Por favor, escolha 'Pagar na Entrega' ou entre em contato com o restaurante.");
             }
 
+            if (isPagamentoOnline && !config.AsaasAtivo)
+            {
+                return (false, null, null, "Pagamento online não está habilitado nesta loja. Por favor, escolha 'Pagar na Entrega' ou entre em contato com o restaurante.");
+            }
+
             // 2. Regra Exclusividade Presencial vs Delivery
             var (valido, nomeInvalido) = _catalogService.ValidarItensParaDelivery(req.Itens);
             if (!valido)

@@ -199,7 +199,7 @@ namespace Vellaza.PDVServer.Services
             var todosPedidos = _deliveryService.ListarPedidos(null);
 
             var pedidosConcluidos = todosPedidos.Where(p =>
-                (PertenceAoPeriodo(p.EntregueEm, inicio, fim) || PertenceAoPeriodo(p.CriadoEm, inicio, fim)) &&
+                PertenceAoPeriodo(p.EntregueEm ?? p.CriadoEm, inicio, fim) &&
                 (string.Equals(p.Status, "ENTREGUE", StringComparison.OrdinalIgnoreCase) || 
                  string.Equals(p.Status, "ENTREGA", StringComparison.OrdinalIgnoreCase))
             ).ToList();

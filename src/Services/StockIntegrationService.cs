@@ -50,7 +50,7 @@ public class StockIntegrationService
             // Remover se já existir para evitar duplicação
             _salesEvents.RemoveAll(x => x.VendaId == venda.Id);
             _salesEvents.Insert(0, saleEvent);
-            PersistirEventos();
+            try { PersistirEventos(); } catch { } // A venda segue; o evento fica na memória e vai na próxima gravação
         }
     }
 
@@ -131,7 +131,7 @@ public class StockIntegrationService
                 }
             }
         }
-        catch { /* ignorar erros */ }
+        catch { throw; }
     }
 
     private void PersistirEventos()
@@ -141,6 +141,6 @@ public class StockIntegrationService
             var json = JsonSerializer.Serialize(_salesEvents, new JsonSerializerOptions { WriteIndented = true });
             Security.AtomicFileWriter.WriteAllTextAtomic(_eventsFilePath, json);
         }
-        catch { /* ignorar erros */ }
+        catch { throw; }
     }
 }
