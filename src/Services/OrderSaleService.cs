@@ -385,7 +385,7 @@ public class OrderSaleService
 
             lock (_lock)
             {
-                _salesHistory.Add(venda);
+                _salesHistory.Insert(0, venda);
                 PersistirVendas();
             }
         }

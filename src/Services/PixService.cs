@@ -69,8 +69,9 @@ namespace Vellaza.PDVServer.Services
 
         private static string SanitizarTexto(string texto, int maxLen)
         {
-            // EMV espera texto básico em ASCII
-            string sanitizado = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(texto));
+            // EMV espera texto básico em ASCII: as letras acentuadas perdem o acento (São → SAO)
+            string semAcento = new string(texto.Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());
+            string sanitizado = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(semAcento));
             if (sanitizado.Length > maxLen)
             {
                 sanitizado = sanitizado.Substring(0, maxLen);

@@ -494,7 +494,7 @@ namespace Vellaza.PDVServer.Services
 
                 var mesaDestinoOcupada = mesaDestino with
                 {
-                    Status = comandaOriginal.Status == "CONTA" ? "CONTA" : "OCUPADA",
+                    Status = mesaOrigem.Status == "CONTA" ? "CONTA" : "OCUPADA",
                     ComandaAtiva = comandaAtualizada,
                     ChamandoGarcom = comandaOriginal.ChamandoGarcom,
                     AtendidoPor = mesaOrigem.AtendidoPor,
@@ -729,7 +729,7 @@ namespace Vellaza.PDVServer.Services
                 else if (!string.IsNullOrWhiteSpace(pulseiraLimpa))
                 {
                     alvo = _historicoComandas.FirstOrDefault(c => 
-                        c.Status == "ABERTA" && 
+                        c.Status is not ("LIQUIDADA" or "CANCELADA") && 
                         !string.IsNullOrWhiteSpace(c.Pulseira) && 
                         c.Pulseira.Equals(pulseiraLimpa, StringComparison.OrdinalIgnoreCase));
                 }
